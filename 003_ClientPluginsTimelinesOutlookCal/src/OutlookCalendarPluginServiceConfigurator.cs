@@ -1,0 +1,17 @@
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
+    {
+        /// <summary>
+        /// Singletons: one loader and one fetcher instance serve every timeline of this type.
+        /// </summary>
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddSingleton<OutlookCalendarDayViewLoader>();
+            services.AddSingleton<OutlookCalendarActivityFetcher>();
+        }
+    }
+}

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Finkit.ManicTime.Shared;
+using JumpList;
+using JumpList.Automatic;
+
+namespace Plugins.CustomTitle;
+
+/// <summary>
+/// Keeps the newest jump list per application id, loaded from the per-user AutomaticDestinations
+/// folder, so searches can find recently opened files.
+/// </summary>
+public class JumpListRecentFileRetriever
+{
+    /// <summary>
+    /// Files written before the start of today minus this age are neither loaded nor kept; with one
+    /// day, at noon on a given day the cutoff is midnight of the previous day.
+    /// </summary>
+    private readonly TimeSpan maxAge = TimeSpan.FromDays(1);
+    private readonly TimeSpan checkInterval = TimeSpan.FromHours(1.0);
+    private readonly string[] excludedAppIds = new string[2]{ StringTable.GetString(13330), StringTable.GetString(13347) };
+    private readonly Dictionary<string, AutomaticDestinationWithTimestamp> destinationsByAppId = new Dictionary<string, AutomaticDestinationWithTimestamp>();
+    /// <summary>
+    /// Maps an int key to an application id so a later search can try that application's jump list
+    /// first.
+    /// </summary>
+    private readonly LruCache<int, string> appIdCache = new LruCache<int, string>(15, TimeSpan.FromHours(48.0), null, null, null, false);
+    private readonly object syncRoot = new object();
+    private bool encodingsRegistered;
+    private bool isEnabled;
+
+    public bool IsEnabled
+    {
+        get => isEnabled;
+        private set => isEnabled = value;
+    }
+
+    public void SetIsEnabled(bool enabled)
+    {
+        // Disabling only clears the flag; registration of code pages happens once on the first
+        // enable.
+        IsEnabled = enabled;
+        if (!enabled)
+            return;
+        RegisterEncodings();
+    }
+
+    private (string, string, DateTimeOffset?) FindRecentFile(string searchText)
+    {
+        RefreshDestinations();
+        return FindInDestinations(searchText, ((IEnumerable<AutomaticDestinationWithTimestamp>) destinationsByAppId.Values).ToArray());
+    }
+
+    private (string, string, DateTimeOffset?) FindRecentFile(
+      AutomaticDestinationWithTimestamp destination,
+      string searchText)
+    {
+        RefreshDestinations(destination);
+        (string, string, DateTimeOffset?) result = FindInDestinations(searchText, destination);
+        // Falls back to a full scan of every loaded destination when the single refreshed
+        // destination has no match.
+        return result.Item2 != null ? result : FindRecentFile(searchText);
+    }
+
+    private AutomaticDestinationWithTimestamp GetCachedDestination(int key)
+    {
+        string appId = appIdCache.GetValueOrDefault(key);
+        return appId == null ? (AutomaticDestinationWithTimestamp) null : destinationsByAppId.GetValueOrDefault<string, AutomaticDestinationWithTimestamp>(appId);
+    }
+
+    private (string, string, DateTimeOffset?) FindInDestinations(
+      string searchText,
+      params AutomaticDestinationWithTimestamp[] destinations)
+    {
+        // Matches on the full path, sorts newest first, then keeps the first entry whose file name
+        // passes IsPathUnder; returns the app id, path and timestamp, or three nulls when nothing
+        // matches.
+        return ((IEnumerable<Quadruple<string, string, DateTimeOffset, string>>) destinations.SelectMany<AutomaticDestinationWithTimestamp, Pair<AutoDestList, string>>((Func<AutomaticDestinationWithTimestamp, IEnumerable<Pair<AutoDestList, string>>>) (destination => destination.AutomaticDestination.DestListEntries.Select<AutoDestList, Pair<AutoDestList, string>>((Func<AutoDestList, Pair<AutoDestList, string>>) (x => new Pair<AutoDestList, string>(x, destination.AutomaticDestination.AppId.AppId))))).Where<Pair<AutoDestList, string>>((Func<Pair<AutoDestList, string>, bool>) (x => x.First.Path.Contains(searchText, StringComparison.OrdinalIgnoreCase))).Select<Pair<AutoDestList, string>, Quadruple<string, string, DateTimeOffset, string>>((Func<Pair<AutoDestList, string>, Quadruple<string, string, DateTimeOffset, string>>) (entry =>
+        {
+            // A path that Path.GetFileName rejects drops only that entry instead of failing the
+            // whole search.
+            try
+            {
+                return new Quadruple<string, string, DateTimeOffset, string>(entry.First.Path, Path.GetFileName(entry.First.Path), entry.First.LastModified, entry.Second);
+            }
+            catch (Exception)
+            {
+                return (Quadruple<string, string, DateTimeOffset, string>) null;
+            }
+        })).Where<Quadruple<string, string, DateTimeOffset, string>>((Func<Quadruple<string, string, DateTimeOffset, string>, bool>) (entry => entry != null)).OrderByDescending<Quadruple<string, string, DateTimeOffset, string>, DateTimeOffset>((Func<Quadruple<string, string, DateTimeOffset, string>, DateTimeOffset>) (entry => entry.Third)).ToArray<Quadruple<string, string, DateTimeOffset, string>>()).FirstOrDefault<Quadruple<string, string, DateTimeOffset, string>>((Func<Quadruple<string, string, DateTimeOffset, string>, bool>) (entry => JumpListRecentFileRetriever.IsPathUnder(entry.Second, searchText))) is Quadruple<string, string, DateTimeOffset, string> match ? (match.Fourth, match.First, new DateTimeOffset?(match.Third)) : ((string) null, (string) null, (DateTimeOffset?) null);
+    }
+
+    /// <summary>
+    /// With no destination every jump list file is scanned; otherwise only that destination's
+    /// source file is reread.
+    /// </summary>
+    private void RefreshDestinations(AutomaticDestinationWithTimestamp destination = null)
+    {
+        JumpListRecentFileRetriever.JumpListEntry[] entries = GetJumpListEntries(destination?.AutomaticDestination.SourceFile);
+        for (int index1 = 0; index1 < entries.Length; ++index1)
+        {
+            JumpListRecentFileRetriever.JumpListEntry entry = entries[index1];
+            AutomaticDestinationWithTimestamp destinationWithTimestamp = destinationsByAppId.GetValueOrDefault<string, AutomaticDestinationWithTimestamp>(entry.AppId);
+            if (destinationWithTimestamp != null)
+            {
+                DateTime lastWriteTime = entry.LastWriteTime;
+                // A jump list is reparsed only when its file is newer than the loaded copy, so
+                // unchanged files cost no parsing.
+                if (lastWriteTime <= destinationWithTimestamp.Timestamp)
+                    continue;
+            }
+            AutomaticDestination automaticDestination = JumpList.JumpList.LoadAutoJumplist(entry.FilePath);
+            destinationsByAppId[entry.AppId] = new AutomaticDestinationWithTimestamp(automaticDestination, entry.LastWriteTime);
+        }
+        // Keys are copied into an array first because removing from the dictionary while
+        // enumerating its values would throw.
+        foreach (string key in ((IEnumerable<AutomaticDestinationWithTimestamp>) destinationsByAppId.Values).Where<AutomaticDestinationWithTimestamp>(new Func<AutomaticDestinationWithTimestamp, bool>(IsExpired)).Select<AutomaticDestinationWithTimestamp, string>((Func<AutomaticDestinationWithTimestamp, string>) (x => x.AutomaticDestination.AppId.AppId)).ToArray<string>())
+            destinationsByAppId.Remove(key);
+    }
+
+    private JumpListRecentFileRetriever.JumpListEntry[] GetJumpListEntries(string sourceFile)
+    {
+        if (sourceFile == null)
+        {
+            string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string path1 = "Microsoft";
+            string path2 = Path.Combine(folderPath, path1);
+            string path2_1 = Path.Combine("Windows", "Recent", "AutomaticDestinations");
+            string path = Path.Combine(path2, path2_1);
+            string searchPattern = "*.automaticDestinations-ms";
+            // Throws if the folder does not exist; the file's base name becomes the application
+            // id.
+            FileInfo[] files = new DirectoryInfo(path).GetFiles(searchPattern);
+            return files.Select<FileInfo, JumpListRecentFileRetriever.JumpListEntry>((Func<FileInfo, JumpListRecentFileRetriever.JumpListEntry>) (file => JumpListRecentFileRetriever.JumpListEntry.FromPath(file.FullName, file.LastWriteTime))).Where<JumpListRecentFileRetriever.JumpListEntry>(new Func<JumpListRecentFileRetriever.JumpListEntry, bool>(ShouldLoad)).ToArray<JumpListRecentFileRetriever.JumpListEntry>();
+        }
+        FileInfo fileInfo = new FileInfo(sourceFile);
+        return new JumpListRecentFileRetriever.JumpListEntry[1]
+        {
+            JumpListRecentFileRetriever.JumpListEntry.FromPath(sourceFile, fileInfo.LastWriteTime)
+        };
+    }
+
+    private void RegisterEncodings()
+    {
+        object syncRoot = this.syncRoot;
+        bool lockTaken = false;
+        try
+        {
+            // The flag is checked under the lock so two enables at once register the provider only
+            // once.
+            Monitor.Enter(syncRoot, ref lockTaken);
+            if (this.encodingsRegistered)
+                return;
+            // Code page encodings are not available in .NET by default and some jump list data may
+            // need them.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            this.encodingsRegistered = true;
+        }
+        finally
+        {
+            if (lockTaken)
+                Monitor.Exit(syncRoot);
+        }
+    }
+
+    /// <summary>
+    /// True when the file name equals the search text, or continues with that text plus a suffix
+    /// that contains at most one colon; case is ignored.
+    /// </summary>
+    internal static bool IsPathUnder(string fileName, string searchText)
+    {
+        if (string.IsNullOrEmpty(fileName))
+            return false;
+        if (fileName.StartsWith(searchText, StringComparison.OrdinalIgnoreCase))
+        {
+            string s = fileName.Substring(searchText.Length);
+            if ((s.StartsWith(StringTable.GetString(13402)) && s.LastIndexOf(':') == s.IndexOf(':')) || s == string.Empty)
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Compares against DateTime.Today, so the cutoff moves once per day rather than continuously.
+    /// </summary>
+    private bool IsExpired(AutomaticDestinationWithTimestamp destination) => destination.Timestamp < DateTime.Today.Subtract(maxAge);
+
+    private bool ShouldLoad(JumpListRecentFileRetriever.JumpListEntry entry)
+    {
+        // Entries are loaded only when recent enough and not from an excluded application id.
+        return entry.LastWriteTime > DateTime.Today.Subtract(maxAge) && !((IEnumerable<string>) excludedAppIds).Contains<string>(entry.AppId);
+    }
+
+    internal class JumpListEntry
+    {
+        private readonly string filePath;
+        private readonly string appId;
+        private readonly DateTime lastWriteTime;
+
+        public string FilePath => filePath;
+
+        public string AppId => appId;
+
+        public DateTime LastWriteTime => lastWriteTime;
+
+        public JumpListEntry(string name, string baseName, DateTime writeTime)
+        {
+            filePath = name;
+            appId = baseName;
+            lastWriteTime = writeTime;
+        }
+
+        public static JumpListRecentFileRetriever.JumpListEntry FromPath(string name, DateTime lastWriteTime)
+        {
+            string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(name);
+            return new JumpListRecentFileRetriever.JumpListEntry(name, fileNameWithoutExtension, lastWriteTime);
+        }
+    }
+}
