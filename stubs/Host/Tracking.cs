@@ -1,0 +1,88 @@
+// Stand-in for the host's SDK: what the parts use from its application tracking (documents and
+// window status). The host itself is not here; see ../../README.md.
+using System;
+
+namespace ManicTime
+{
+    public interface IServiceConfigurator
+    {
+        void ConfigureServices(Microsoft.Extensions.DependencyInjection.IServiceCollection services);
+    }
+}
+
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
+{
+    public class ApplicationInfo
+    {
+        public string ProcessName { get; set; }
+        public int? ProcessId { get; set; }
+        public int? ProductMajorPart { get; set; }
+        public string WindowTitle { get; set; }
+        public IntPtr WindowHandle { get; set; }
+    }
+
+    public class ActiveProcess
+    {
+        public string ProcessName { get; set; }
+        public int? ProcessId { get; set; }
+        public int? ProductMajorPart { get; set; }
+    }
+
+    public class DocumentInfo
+    {
+        public string DocumentGroupName { get; set; }
+        public string DocumentName { get; set; }
+        public string DocumentType { get; set; }
+        public string Title { get; set; }
+    }
+
+    /// <summary>How the host may cache a retriever's answer: by process, by window title, or both.</summary>
+    [Flags]
+    public enum DocumentCacheOption
+    {
+        None = 0,
+        ByProcess = 1,
+        ByTitle = 4,
+        All = ByProcess | ByTitle
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class DocumentRetreiverAttribute : Attribute
+    {
+        public int CallOrder { get; set; } = 1;
+        public DocumentCacheOption DocumentCacheOption { get; set; }
+    }
+
+    public interface IDocumentRetreiver
+    {
+        DocumentInfo GetDocument(ApplicationInfo application);
+    }
+
+    public interface IApplicationStatusProvider
+    {
+        ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking.ApplicationStatus? GetApplicationStatus(ActiveProcess process, IntPtr windowHandle);
+    }
+}
+
+namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
+{
+    public enum ApplicationStatus
+    {
+        Other,
+        Normal,
+        Maximized,
+        IncognitoMode
+    }
+
+    public enum ApplicationStatusPriority
+    {
+        Normal,
+        High
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class ApplicationStatusProviderAttribute : Attribute
+    {
+        public ApplicationStatusPriority ApplicationStatusPriority { get; set; }
+    }
+}
