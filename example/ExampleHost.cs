@@ -9,6 +9,7 @@ using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
+using UIAComWrapper;
 
 namespace Example
 {
@@ -18,14 +19,17 @@ namespace Example
     /// </summary>
     public sealed class ExampleHost : IDisposable
     {
-        public static readonly string[] PartNames = { "Plugins.Socket" };
+        public static readonly string[] PartNames = { "Plugins.Socket", "Plugins.Brave" };
 
         private readonly ServiceProvider provider;
         private readonly List<object> plugins = new();
 
-        public ExampleHost(TextWriter report)
+        public ExampleHost(TextWriter report, string desktopFile = null)
         {
+            if (desktopFile != null)
+                StandInDesktop.Load(File.ReadAllText(desktopFile));
             IServiceCollection services = new ServiceCollection();
+            services.AddLogging();
             var dataDir = Path.Combine(Path.GetTempPath(), "plugins-example");
             var loaded = new List<(Assembly, PluginContext)>();
             foreach (var name in PartNames)

@@ -6,7 +6,8 @@ namespace Example
     {
         public static void Main(string[] args)
         {
-            using var host = new ExampleHost(Console.Out);
+            string Option(string name) => Array.IndexOf(args, name) is var i and >= 0 ? args[i + 1] : null;
+            using var host = new ExampleHost(Console.Out, Option("--desktop"));
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {

@@ -14,7 +14,8 @@ namespace Plugins.Tests
         private static readonly Lazy<(ExampleHost Host, string Report)> loaded = new(() =>
         {
             var report = new StringWriter();
-            return (new ExampleHost(report), report.ToString());
+            var host = new ExampleHost(report, Path.Combine(AppContext.BaseDirectory, "desktop.json"));
+            return (host, report.ToString());
         });
 
         public static ExampleHost Host => loaded.Value.Host;

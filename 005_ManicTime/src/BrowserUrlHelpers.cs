@@ -1,4 +1,3 @@
-using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Win32;
 using ManicTime.Client.Plugins.Brave;
 using System;

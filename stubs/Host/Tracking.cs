@@ -80,9 +80,16 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
         High
     }
 
+    public enum ApplicationStatusCacheOption
+    {
+        Default,
+        None
+    }
+
     [AttributeUsage(AttributeTargets.Class)]
     public class ApplicationStatusProviderAttribute : Attribute
     {
         public ApplicationStatusPriority ApplicationStatusPriority { get; set; }
+        public ApplicationStatusCacheOption ApplicationStatusCacheOption { get; set; }
     }
 }

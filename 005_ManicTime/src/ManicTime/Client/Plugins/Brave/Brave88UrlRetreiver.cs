@@ -1,5 +1,4 @@
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
-using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 using Microsoft.Extensions.Logging;
 using Plugins.Common;
 using System;

@@ -1,6 +1,6 @@
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
-using ManicTime.Client.Tracker.Win;
+using Finkit.ManicTime.Common.Win32;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Text;
@@ -42,12 +42,14 @@ namespace ManicTime.Client.Plugins.Brave
 		public ApplicationStatus? GetApplicationStatus(ActiveProcess process, IntPtr windowHandle)
 		{
 			if (!BrowserUrlHelpers.IsMatchingProcessName(process.ProcessName) ||
-				process.ProductMajorPart >= 48)
+				!SupportsVersion(process.ProductMajorPart))
 			{
 				return null;
 			}
 			return IsMaximized(windowHandle) ? ApplicationStatus.Maximized : ApplicationStatus.Normal;
 		}
+
+		protected virtual bool SupportsVersion(int? productMajorPart) => !(productMajorPart >= 48);
 
 		// Copied from old Brave plugin to preserve detection for maximized app
 		private bool CheckIfMaximized(IntPtr windowHandle, string title)

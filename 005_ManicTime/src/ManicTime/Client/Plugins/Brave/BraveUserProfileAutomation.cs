@@ -1,4 +1,3 @@
-using ManicTime.Client.Tracker.Win;
 using Microsoft.Extensions.Logging;
 using Plugins.Common;
 using System;
