@@ -19,7 +19,7 @@ namespace Example
     /// </summary>
     public sealed class ExampleHost : IDisposable
     {
-        public static readonly string[] PartNames = { "Plugins.Socket", "Plugins.Brave" };
+        public static readonly string[] PartNames = { "Plugins.Socket", "Plugins.Brave", "Plugins.Acrobat", "Plugins.FileExplorer" };
 
         private readonly ServiceProvider provider;
         private readonly List<object> plugins = new();

@@ -88,5 +88,7 @@ namespace Finkit.ManicTime.Shared.Logging
         public static void WriteDebug(Exception exception) => Console.Error.WriteLine("debug: " + exception.Message);
 
         public static void WriteError(Exception exception) => Console.Error.WriteLine("error: " + exception);
+
+        public static void WriteInfo(string format, params object[] args) => Console.Error.WriteLine("info: " + string.Format(format, args));
     }
 }

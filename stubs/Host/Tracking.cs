@@ -93,3 +93,18 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
         public ApplicationStatusCacheOption ApplicationStatusCacheOption { get; set; }
     }
 }
+
+namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking
+{
+    using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+    /// <summary>Asks GetDocumentInfo only for the process that CheckForProcess accepts.</summary>
+    public abstract class DocumentRetreiverBase : IDocumentRetreiver
+    {
+        public DocumentInfo GetDocument(ApplicationInfo application) => CheckForProcess(application) ? GetDocumentInfo(application) : null;
+
+        protected abstract bool CheckForProcess(ApplicationInfo application);
+
+        protected abstract DocumentInfo GetDocumentInfo(ApplicationInfo application);
+    }
+}
