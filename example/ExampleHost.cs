@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -19,18 +20,20 @@ namespace Example
     /// </summary>
     public sealed class ExampleHost : IDisposable
     {
-        public static readonly string[] PartNames = { "Plugins.Socket", "Plugins.Brave", "Plugins.Acrobat", "Plugins.FileExplorer" };
+        public static readonly string[] PartNames = { "Plugins.Socket", "Plugins.Brave", "Plugins.Acrobat", "Plugins.FileExplorer", "Plugins.CustomTitle" };
 
         private readonly ServiceProvider provider;
         private readonly List<object> plugins = new();
 
-        public ExampleHost(TextWriter report, string desktopFile = null)
+        public ExampleHost(TextWriter report, string settingsFile = null, string desktopFile = null)
         {
+            var settings = new GlobalAppSettings(settingsFile == null ? null : File.ReadAllText(settingsFile));
             if (desktopFile != null)
                 StandInDesktop.Load(File.ReadAllText(desktopFile));
             IServiceCollection services = new ServiceCollection();
             services.AddLogging();
-            var dataDir = Path.Combine(Path.GetTempPath(), "plugins-example");
+            services.AddSingleton(settings);
+            var dataDir = settings.DataDir();
             var loaded = new List<(Assembly, PluginContext)>();
             foreach (var name in PartNames)
             {

@@ -14,7 +14,7 @@ namespace Plugins.Tests
         private static readonly Lazy<(ExampleHost Host, string Report)> loaded = new(() =>
         {
             var report = new StringWriter();
-            var host = new ExampleHost(report, Path.Combine(AppContext.BaseDirectory, "desktop.json"));
+            var host = new ExampleHost(report, desktopFile: Path.Combine(AppContext.BaseDirectory, "desktop.json"));
             return (host, report.ToString());
         });
 

@@ -13,13 +13,30 @@ namespace Finkit.ManicTime.Shared
         private readonly int? maxCount;
         private readonly TimeSpan? maxAge;
         private readonly LinkedList<(TKey Key, TValue Value, DateTime Added)> order = new();
-        private readonly Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime Added)>> entries = new();
+        private readonly Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime Added)>> entries;
 
-        public LruCache(int? maxCount, TimeSpan? maxAge)
+        private readonly Action<TKey, TValue> onRemoved;
+        private readonly bool slidingAge;
+
+        public LruCache(int? maxCount, TimeSpan? maxAge) : this(maxCount, maxAge, null, null, null, false)
+        {
+        }
+
+        /// <summary>
+        /// comparer compares the keys; onRemoved hears of each entry that is let go; clock gives
+        /// the time (UtcNow when null); with slidingAge an entry's age starts again when it is read.
+        /// </summary>
+        public LruCache(int? maxCount, TimeSpan? maxAge, IEqualityComparer<TKey> comparer, Action<TKey, TValue> onRemoved, Func<DateTime> clock, bool slidingAge)
         {
             this.maxCount = maxCount;
             this.maxAge = maxAge;
+            this.onRemoved = onRemoved;
+            this.slidingAge = slidingAge;
+            now = clock ?? (() => DateTime.UtcNow);
+            entries = new(comparer);
         }
+
+        private readonly Func<DateTime> now;
 
         public TValue this[TKey key]
         {
@@ -29,11 +46,13 @@ namespace Finkit.ManicTime.Shared
                 {
                     if (entries.TryGetValue(key, out var old))
                         order.Remove(old);
-                    entries[key] = order.AddFirst((key, value, DateTime.UtcNow));
+                    entries[key] = order.AddFirst((key, value, now()));
                     while (maxCount != null && order.Count > maxCount)
                     {
-                        entries.Remove(order.Last.Value.Key);
+                        var last = order.Last.Value;
+                        entries.Remove(last.Key);
                         order.RemoveLast();
+                        onRemoved?.Invoke(last.Key, last.Value);
                     }
                 }
             }
@@ -48,15 +67,49 @@ namespace Finkit.ManicTime.Shared
                 if (!entries.TryGetValue(key, out var node))
                     return default;
                 order.Remove(node);
-                if (maxAge != null && DateTime.UtcNow - node.Value.Added > maxAge)
+                if (maxAge != null && now() - node.Value.Added > maxAge)
                 {
                     entries.Remove(key);
+                    onRemoved?.Invoke(key, node.Value.Value);
                     return default;
                 }
+                if (slidingAge)
+                    node.Value = (key, node.Value.Value, now());
                 order.AddFirst(node);
                 return node.Value.Value;
             }
         }
+    }
+}
+
+namespace Finkit.ManicTime.Shared
+{
+    public class Pair<TFirst, TSecond>
+    {
+        public Pair(TFirst first, TSecond second)
+        {
+            First = first;
+            Second = second;
+        }
+
+        public TFirst First { get; }
+        public TSecond Second { get; }
+    }
+
+    public class Quadruple<TFirst, TSecond, TThird, TFourth>
+    {
+        public Quadruple(TFirst first, TSecond second, TThird third, TFourth fourth)
+        {
+            First = first;
+            Second = second;
+            Third = third;
+            Fourth = fourth;
+        }
+
+        public TFirst First { get; }
+        public TSecond Second { get; }
+        public TThird Third { get; }
+        public TFourth Fourth { get; }
     }
 }
 
@@ -71,6 +124,26 @@ namespace Finkit.ManicTime.Shared.Enums
 
 namespace Finkit.ManicTime.Shared.Helpers
 {
+    public static class IOHelper
+    {
+        /// <summary>Runs the action, trying again up to three times while it fails with an IOException.</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (System.IO.IOException) when (attempt < 4)
+                {
+                    System.Threading.Thread.Sleep(100 * attempt);
+                }
+            }
+        }
+    }
+
     public static class UriParserHelper
     {
         public static Uri TryParse(string text)

@@ -53,6 +53,30 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public DocumentCacheOption DocumentCacheOption { get; set; }
     }
 
+    /// <summary>A retriever's answer, kept while it is recent and the window still matches by the option.</summary>
+    public class DocumentCache
+    {
+        private static readonly TimeSpan MaxAge = TimeSpan.FromMinutes(1);
+        private readonly ApplicationInfo application;
+        private readonly DocumentCacheOption option;
+        private readonly DateTime created = DateTime.UtcNow;
+
+        public DocumentCache(ApplicationInfo application, DocumentInfo document, DocumentCacheOption option)
+        {
+            this.application = application;
+            this.option = option;
+            Document = document;
+        }
+
+        public DocumentInfo Document { get; }
+
+        public bool IsUpToDate() => DateTime.UtcNow - created < MaxAge;
+
+        public bool IsMatch(ApplicationInfo other) =>
+            (!option.HasFlag(DocumentCacheOption.ByProcess) || other.ProcessName == application.ProcessName && other.ProcessId == application.ProcessId)
+            && (!option.HasFlag(DocumentCacheOption.ByTitle) || other.WindowTitle == application.WindowTitle);
+    }
+
     public interface IDocumentRetreiver
     {
         DocumentInfo GetDocument(ApplicationInfo application);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using JumpList;
 using JumpList.Automatic;
 
@@ -47,6 +48,27 @@ public class JumpListRecentFileRetriever
         if (!enabled)
             return;
         RegisterEncodings();
+    }
+
+    /// <summary>
+    /// The path of the newest recent file that matches the search text, or null, and whether the
+    /// jump lists could be read. The jump list last found for the process is searched first.
+    /// </summary>
+    public (string, bool) GetRecentFilePathDocument(string searchText, int processId)
+    {
+        try
+        {
+            AutomaticDestinationWithTimestamp cachedDestination = GetCachedDestination(processId);
+            (string appId, string path, DateTimeOffset? _) = cachedDestination != null ? FindRecentFile(cachedDestination, searchText) : FindRecentFile(searchText);
+            if (appId != null)
+                appIdCache[processId] = appId;
+            return (path, true);
+        }
+        catch (Exception ex)
+        {
+            ApplicationLog.WriteError(ex);
+            return ((string) null, false);
+        }
     }
 
     private (string, string, DateTimeOffset?) FindRecentFile(string searchText)

@@ -1,0 +1,12 @@
+using System;
+using System.IO;
+
+/// <summary>
+/// Stands in for the step that would read the part's hidden strings from their resource. That step
+/// is not written: the strings stay hidden, so <see cref="jy"/> refuses, and whatever reads a hidden
+/// string (<see cref="StringTable"/>) cannot load.
+/// </summary>
+internal static class ah
+{
+    public static Stream jy(Stream hidden) => throw new NotSupportedException("The part's hidden strings cannot be read: the step that reads them is not written.");
+}
