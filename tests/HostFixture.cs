@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using System.Threading;
+using CalendarServers;
 using Example;
 using Xunit;
 
@@ -11,27 +11,24 @@ namespace Plugins.Tests
     /// <summary>One example host for every test, loaded as the example loads the parts.</summary>
     public static class Shared
     {
+        public const string ServerUrl = "http://127.0.0.1:5081/";
+
         private static readonly Lazy<(ExampleHost Host, string Report)> loaded = new(() =>
         {
+            // The stand-in calendar servers, and the settings that point the parts at them.
+            _ = new CalendarServer(ServerUrl, Path.Combine(AppContext.BaseDirectory, "calendar.json"));
+            Environment.SetEnvironmentVariable("OFFICE365_GRAPH_URL", ServerUrl + "graph/v1.0/");
+            Environment.SetEnvironmentVariable("EXCHANGE_EWS_URL", ServerUrl + "ews/Exchange.asmx");
+
+            var timelines = Path.GetTempFileName();
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "timelines.json"), timelines, true);
             var report = new StringWriter();
-            var host = new ExampleHost(report, desktopFile: Path.Combine(AppContext.BaseDirectory, "desktop.json"));
+            var host = new ExampleHost(report, null, timelines, Path.Combine(AppContext.BaseDirectory, "desktop.json"));
             return (host, report.ToString());
         });
 
         public static ExampleHost Host => loaded.Value.Host;
 
         public static string LoadReport => loaded.Value.Report;
-
-        /// <summary>Asks until the answer is no longer "none", for at most five seconds.</summary>
-        public static string Await(string command)
-        {
-            var answer = Host.Execute(command);
-            for (var i = 0; i < 50 && answer == "none"; i++)
-            {
-                Thread.Sleep(100);
-                answer = Host.Execute(command);
-            }
-            return answer;
-        }
     }
 }

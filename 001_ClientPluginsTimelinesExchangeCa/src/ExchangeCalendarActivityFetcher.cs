@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -8,8 +10,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Time;
-using ManicTime.Office365Calendar;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -41,14 +41,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            // The service is called with the timeline id, so each timeline maps to one calendar;
-            // the day range and culture come straight from the caller and settings.
-            IEnumerable<CalendarItem> calendarItems = office365CalenderService.GetCalendarItems(timeline.Id, new DayRange(startDate, endDate), globalAppSettings.Culture);
+            // The days run from the start of startDate to the start of the day after endDate, with
+            // the day start shift from settings.
+            var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift();
+            var activities = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline,
+                () => timelineEntityFactory.Create<Group>(timeline),
+                () => timelineEntityFactory.Create<Activity>(timeline),
+                WindowsDayStartShiftHelper.AsStartDateTime(startDate, dayStartShift),
+                WindowsDayStartShiftHelper.AsStartDateTime(endDate + 1, dayStartShift),
+                office365CalenderService, ipe.Decrypt, dayStartShift);
             // OrderBy buffers every activity before yielding the first, so the list is sorted by
             // end time rather than in calendar order.
-            var enumerable = calendarItems.Enumerate(
-                () => timelineEntityFactory.Create<Group>(timeline),
-                () => timelineEntityFactory.Create<Activity>(timeline)).OrderBy(a => a.EndTime);
+            var enumerable = activities.OrderBy(a => a.EndTime);
             // Being an iterator, nothing is fetched until the caller starts enumerating, and each
             // new enumeration fetches again.
             foreach (var activity in enumerable)

@@ -11,9 +11,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Time;
-using ManicTime.Office365Calendar;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -50,20 +47,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // marshal back itself.
             ThreadHelper.QueueUserWorkItem(delegate
             {
-                // Both ends are reduced to day numbers, so a range ending mid-day still covers
-                // that whole day.
-                var startDate = new DayStart(fromLocalTime).Date.DaySpan;
-                var endDate = new DayStart(toLocalTime).Date.DaySpan;
+                try
+                {
+                var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift();
 
                 var result = new Dictionary<Timeline, DayViewLoadResult>();
                 // Timestamps passed in are ignored; every timeline is fetched in full on each
                 // load.
                 foreach (var timeline in timelinesWithTimestamps.Keys)
                 {
-                    IEnumerable<CalendarItem> calendarItems = office365CalenderService.GetCalendarItems(timeline.Id, new DayRange(startDate, endDate), globalAppSettings.Culture);
-                    var enumerable = calendarItems.Enumerate(
+                    var enumerable = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline,
                         () => timelineEntityFactory.Create<Group>(timeline),
-                        () => timelineEntityFactory.Create<Activity>(timeline));
+                        () => timelineEntityFactory.Create<Activity>(timeline),
+                        fromLocalTime, toLocalTime, office365CalenderService, ipe.Decrypt, dayStartShift);
 
                     // Materialised here so the result holds fixed activities, unsorted, rather
                     // than a query that would refetch.
@@ -75,9 +71,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     result.Add(timeline, dayViewLoadResult);
                 }
 
-                // Only reached if every timeline loaded; an exception leaves the callback
-                // uncalled.
+                // Only reached if every timeline loaded; an exception is reported instead, with a
+                // null result for every timeline.
                 onLoadComplete(result, null);
+                }
+                catch (Exception ex)
+                {
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                }
             });
         }
     }

@@ -138,6 +138,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 if (calendarItem.IsAllDayEvent &&
                     from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToLocalTime())
                     continue;
+                // As on the Office 365 path, a timed item that falls outside from..to is dropped.
+                if (!calendarItem.IsAllDayEvent && (calendarItem.Start.ToLocalTime() >= to || calendarItem.End.ToLocalTime() <= from))
+                    continue;
 
                 var activity = getNewActivity();
                 activity.SourceId = calendarItem.ItemId.Id;

@@ -2,17 +2,10 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Client.Entities;
-using Finkit.ManicTime.Client.Services;
-using Finkit.ManicTime.Client.Timelines.ActivityMessageSources;
 using Finkit.ManicTime.Client.Timelines.Messaging;
-using Finkit.ManicTime.Client.Timelines.Services;
-using Finkit.ManicTime.Client.Timelines.TimelineSaving;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.Services;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Services;
 using ManicTime.Office365Calendar;
 using Microsoft.Extensions.DependencyInjection;
 using ManicTime.Office365Calendar.Models;
@@ -55,6 +48,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private async Task CheckToken(ExchangeCalendarTimeline? timeline)
         {
+            // After a restart the shared credentials are empty; the timeline's stored token is
+            // taken before its expiry is checked.
+            if (_globCredentials.AccessToken == null && timeline != null)
+                _globCredentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+
             // Renews when the token expires within five minutes, not only once it has expired, so
             // a token that is valid now does not lapse during the request that follows.
             if (_globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(5)))
@@ -64,7 +62,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 if (_globCredentials.SerializedTokenCache == null)
                     await _authentication.AuthenticateAsync().ConfigureAwait(false);
                 else
-                    await _authentication.RefreshTokenSilentlyAsync().ConfigureAwait(false);
+                    await _authentication.RefreshTokenSilentlyAsync(false).ConfigureAwait(false);
             }
 
             // Without a timeline, renewed credentials are kept only in the shared credentials

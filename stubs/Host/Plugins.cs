@@ -15,12 +15,15 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
     /// <summary>What the host hands a part: the folder of its assembly and its own data folder.</summary>
     public class PluginContext
     {
-        public PluginContext(string assemblyDir, string contentDir)
+        public PluginContext(string spec, string assemblyDir, string contentDir)
         {
+            Spec = spec;
             AssemblyDir = assemblyDir;
             ContentDir = contentDir;
         }
 
+        /// <summary>Names the part: its assembly's name.</summary>
+        public string Spec { get; }
         public string AssemblyDir { get; }
         public string ContentDir { get; }
     }

@@ -9,9 +9,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
 	public class ExchangeCalendarService
 	{
+		/// <summary>
+		/// The EWS address: the EXCHANGE_EWS_URL environment variable, the customer's server when
+		/// it is not set.
+		/// </summary>
+		public const string UrlSetting = "EXCHANGE_EWS_URL";
+
 		public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
 		{
-			var url = "https://mail.customer.example/EWS/Exchange.asmx";
+			var url = Environment.GetEnvironmentVariable(UrlSetting) ?? "https://mail.customer.example/EWS/Exchange.asmx";
 			// Transport mode needs HTTPS, and Basic sends the name and password with each request.
 			var binding = new BasicHttpBinding()		
 			{

@@ -1,8 +1,6 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
-using Finkit.ManicTime.Client.Helpers;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
-using Finkit.ManicTime.Client.Views.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard

@@ -3,9 +3,7 @@ using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.Logging;
 using Finkit.ManicTime.Common.Servers.Repositories;
-using Finkit.ManicTime.Common.WebBrowsing;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
@@ -16,7 +14,6 @@ using System.Windows;
 using System.Windows.Media;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Exceptions;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 

@@ -1,0 +1,177 @@
+// Stand-in for the host's SDK: the wizard and view bases, translations, help topics, clock, day
+// start shifting, colours, descriptions and the password store that the calendar parts call.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+
+namespace Finkit.ManicTime.Client.Views
+{
+    public class TimelineEditorWizardState
+    {
+        public Timeline EditedTimeline { get; set; }
+        public List<Timeline> AddedTimelines { get; } = new();
+        public List<Timeline> UpdatedTimelines { get; } = new();
+
+        public void AddTimeline(Timeline timeline) => AddedTimelines.Add(timeline);
+
+        public void UpdateTimeline(Timeline timeline) => UpdatedTimelines.Add(timeline);
+    }
+
+    /// <summary>A page of a wizard, over the state that its pages share.</summary>
+    public abstract class WizardModel<TState> : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public string Name { get; set; }
+        public string HelpTopic { get; set; }
+        public TState State { get; set; }
+        public virtual bool IsLastPage => false;
+
+        protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+        public virtual void OnViewLoaded(bool isReloaded)
+        {
+        }
+
+        public abstract Task<bool> CanMoveToNextPage();
+
+        public abstract WizardModel<TState> GetNextPage();
+    }
+
+    public static class HelpTopics
+    {
+        public const string DisplayTabs = "DisplayTabs";
+    }
+}
+
+namespace Finkit.ManicTime.Client.Main.Views
+{
+    public class ViewControl : System.Windows.Controls.UserControl
+    {
+    }
+}
+
+namespace Finkit.ManicTime.Common
+{
+    public interface ITranslator
+    {
+        string GetTranslation(string key);
+    }
+
+    public static class WebTopics
+    {
+        public const string HelpAddExchangeTimeline = "HelpAddExchangeTimeline";
+    }
+
+    public static class Clock
+    {
+        public static DateTime Now() => DateTime.Now;
+    }
+
+    public static class WindowsDayStartShiftHelper
+    {
+        /// <summary>The start of a day number: that date (whole days counted from the first) plus the shift.</summary>
+        public static DateTime AsStartDateTime(int day, TimeSpan dayStartShift) => DateTime.MinValue.AddDays(day) + dayStartShift;
+    }
+}
+
+namespace Finkit.ManicTime.Common.Localization
+{
+    /// <summary>The stand-in's translations: a key is its own text.</summary>
+    public class Translation : Finkit.ManicTime.Common.ITranslator
+    {
+        public static Translation Current { get; } = new();
+
+        public string this[string key] => key;
+
+        public string GetTranslation(string key) => key;
+    }
+}
+
+namespace Finkit.ManicTime.Common.Servers.Repositories
+{
+    /// <summary>The password store; the stand-in keeps a password as base64 text.</summary>
+    public interface IPE
+    {
+        string Decrypt(string encrypted);
+    }
+
+    public class PlainPasswordStore : IPE
+    {
+        public string Decrypt(string encrypted) => Encoding.UTF8.GetString(Convert.FromBase64String(encrypted));
+    }
+}
+
+namespace Finkit.ManicTime.Shared.DayStartShifting
+{
+    /// <summary>How far after midnight a day starts.</summary>
+    public readonly struct DayStartShift
+    {
+        private readonly TimeSpan shift;
+
+        public DayStartShift(TimeSpan shift) => this.shift = shift;
+
+        public static explicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift.shift;
+    }
+
+    public static class DayStartShiftAppSettingsExtensions
+    {
+        /// <summary>The date of the shifted day that holds the time.</summary>
+        public static DateTime AsStartDate(this DateTime time, TimeSpan dayStartShift) => (time - dayStartShift).Date;
+
+        /// <summary>The time less the shift.</summary>
+        public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
+    }
+}
+
+namespace Finkit.ManicTime.Shared.AppSettings
+{
+    public static class DayStartShiftSettings
+    {
+        /// <summary>The "DayStartShift" setting, as hh:mm; none is midnight.</summary>
+        public static DayStartShift GetDayStartShift(this IGlobalAppSettingsSnapshot snapshot) =>
+            new(snapshot.Get<string>("DayStartShift") is string shift ? TimeSpan.Parse(shift, CultureInfo.InvariantCulture) : TimeSpan.Zero);
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class ThreadHelper
+    {
+        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
+    }
+
+    public static class ColorHelper
+    {
+        public static int RgbValuesToColor(int r, int g, int b) => unchecked((int)0xFF000000) | r << 16 | g << 8 | b;
+
+        /// <summary>The opaque colour of a "#rrggbb" text.</summary>
+        public static int ToArgb(string color) => unchecked((int)0xFF000000) | int.Parse(color.TrimStart('#'), NumberStyles.HexNumber);
+    }
+
+    public static class SharedDateTimeHelper
+    {
+        public static string FormatIso8601(DateTimeOffset time) => time.ToString("o", CultureInfo.InvariantCulture);
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
+{
+    public static class PluginDescriptionExtensions
+    {
+        /// <summary>The details shown for an activity: its details text, or its name when there is none.</summary>
+        public static string GetPluginDetailsDescription(this string displayName, string details) =>
+            string.IsNullOrEmpty(details) ? displayName : details;
+
+        /// <summary>The tooltip of an activity: its name, and its details text on the next line.</summary>
+        public static string GetPluginTooltipDescription(this string displayName, string details) =>
+            string.IsNullOrEmpty(details) ? displayName : displayName + Environment.NewLine + details;
+    }
+}
