@@ -33,7 +33,7 @@ namespace Example
     public sealed class ExampleHost : IDisposable
     {
         public static readonly string[] PartNames = { "Plugins.Socket", "Plugins.Brave", "Plugins.Acrobat", "Plugins.FileExplorer", "Plugins.CustomTitle",
-            "ClientPlugins.Timelines.ExchangeCalendar" };
+            "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar" };
 
         private readonly ServiceProvider provider;
         private readonly List<object> plugins = new();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.Json;
 using CalendarServers;
 using Example;
 using Xunit;
@@ -13,17 +14,24 @@ namespace Plugins.Tests
     {
         public const string ServerUrl = "http://127.0.0.1:5081/";
 
+        public static readonly string DataDir = Path.Combine(AppContext.BaseDirectory, "data");
+
         private static readonly Lazy<(ExampleHost Host, string Report)> loaded = new(() =>
         {
             // The stand-in calendar servers, and the settings that point the parts at them.
             _ = new CalendarServer(ServerUrl, Path.Combine(AppContext.BaseDirectory, "calendar.json"));
             Environment.SetEnvironmentVariable("OFFICE365_GRAPH_URL", ServerUrl + "graph/v1.0/");
             Environment.SetEnvironmentVariable("EXCHANGE_EWS_URL", ServerUrl + "ews/Exchange.asmx");
+            Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", ServerUrl + "google/calendar/v3/");
+
+            // The data folder holds the Google timeline's stored token.
+            var settings = Path.GetTempFileName();
+            File.WriteAllText(settings, JsonSerializer.Serialize(new { DataDir = DataDir }));
 
             var timelines = Path.GetTempFileName();
             File.Copy(Path.Combine(AppContext.BaseDirectory, "timelines.json"), timelines, true);
             var report = new StringWriter();
-            var host = new ExampleHost(report, null, timelines, Path.Combine(AppContext.BaseDirectory, "desktop.json"));
+            var host = new ExampleHost(report, settings, timelines, Path.Combine(AppContext.BaseDirectory, "desktop.json"));
             return (host, report.ToString());
         });
 

@@ -1,17 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.ManicTimeGrammar;
-using Oblatix.ManicTime.Shared.Time;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using ManicTime.GoogleCalendar;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Common;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -41,7 +40,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             {
                 // Each day runs from its shifted start to the next day's shifted start, so no
                 // event window overlaps another and none is skipped.
-                var events = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, Oblatix.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(d, (TimeSpan)dayStartShift), Oblatix.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(d + 1, (TimeSpan)dayStartShift));
+                var events = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(d, (TimeSpan)dayStartShift), Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(d + 1, (TimeSpan)dayStartShift));
 
                 // Latest-ending events come first within a day, matching the newest-first order
                 // across days.

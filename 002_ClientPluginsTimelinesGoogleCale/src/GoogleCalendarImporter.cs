@@ -1,14 +1,12 @@
 using System;
 using System.Linq;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
-using Oblatix.ManicTime.Shared.Time;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -37,16 +35,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             {
                 Group group = createGroup();
                 group.SourceId = a.Id;
-                DayStartShift shift = appSettings.GetSnapshot().GetDayStartShift();
                 group.Color = a.Color;
                 group.DisplayName = a.Title;
                 group.DisplayKey = group.DisplayName;
-                // Kept events are all-day ones, or timed ones starting at or before the
-                // day-shifted start of from and ending at or after the day-shifted start of to.
+                // Kept events are all-day ones, or timed ones that overlap from..to.
                 return a.CalendarEvents
                     .Where(b => b.IsAllDay
-                        || (b.StartTime.DateTime.FromUnshiftedDateTime() <= DayStartShiftAppSettingsExtensions.AsStartDate(from, (TimeSpan)shift)
-                            && b.EndTime.DateTime.FromUnshiftedDateTime() >= DayStartShiftAppSettingsExtensions.AsStartDate(to, (TimeSpan)shift)))
+                        || (b.StartTime.DateTime < to && b.EndTime.DateTime > from))
                     .Select(b =>
                     {
                         Activity activity = createActivity();

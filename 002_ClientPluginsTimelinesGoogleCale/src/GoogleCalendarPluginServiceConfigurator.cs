@@ -1,4 +1,5 @@
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -22,6 +23,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             // The importer takes the calendar service and app settings from the container.
             services.AddSingleton<GoogleCalendarImporter>();
+            // Transient, so each opening of the add-timeline wizard gets a fresh view model.
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         }
 
     }

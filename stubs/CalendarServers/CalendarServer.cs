@@ -1,6 +1,7 @@
 // Stand-in calendar servers on loopback, for runs and tests: one program that reads a calendar
 // from a JSON file and answers as Microsoft Graph (/graph/v1.0/…) and as Exchange Web Services
-// (/ews/Exchange.asmx) would, with the events that overlap the asked window.
+// (/ews/Exchange.asmx) and as the Google Calendar API (/google/calendar/v3/…) would, with the
+// events that overlap the asked window.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -85,6 +86,12 @@ namespace CalendarServers
                 if (path.EndsWith("/me/calendarView"))
                     return (200, "application/json", GraphCalendarView(DateTimeOffset.Parse(request.QueryString["startDateTime"]), DateTimeOffset.Parse(request.QueryString["endDateTime"])));
             }
+            if (path.StartsWith("/google/calendar/v3/"))
+            {
+                if (authorization != "Bearer " + (string)calendar["google"]["token"])
+                    return (401, "application/json", "{\"error\":{\"code\":401,\"message\":\"Invalid Credentials\"}}");
+                return Google(path["/google/calendar/v3/".Length..].Split('/').Select(Uri.UnescapeDataString).ToArray(), request.QueryString);
+            }
             if (path == "/ews/Exchange.asmx" && request.HttpMethod == "POST")
             {
                 if (authorization != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{calendar["user"]}:{calendar["password"]}")))
@@ -96,8 +103,8 @@ namespace CalendarServers
         }
 
         /// <summary>The file's events with their start and end in UTC; an all-day event spans its dates.</summary>
-        private IEnumerable<(JsonNode Event, DateTimeOffset Start, DateTimeOffset End)> Events(DateTimeOffset from, DateTimeOffset to) =>
-            calendar["events"].AsArray()
+        private IEnumerable<(JsonNode Event, DateTimeOffset Start, DateTimeOffset End)> Events(DateTimeOffset from, DateTimeOffset to, JsonNode events = null) =>
+            (events ?? calendar["events"]).AsArray()
                 .Select(e => (Event: e, Start: Utc((string)e["start"]), End: Utc((string)e["end"])))
                 .Where(e => e.Start < to && e.End > from);
 
@@ -117,6 +124,43 @@ namespace CalendarServers
                 ["categories"] = e.Event["categories"]?.DeepClone() ?? new JsonArray()
             }).ToArray())
         }.ToJsonString();
+
+        /// <summary>
+        /// users/me/calendarList[/id], colors, calendars/id/events (timeMin, timeMax): the
+        /// calendars of the file's "google" part; a calendar id it does not hold is not found.
+        /// </summary>
+        private (int, string, string) Google(string[] path, System.Collections.Specialized.NameValueCollection query)
+        {
+            var google = calendar["google"];
+            JsonNode Calendar(string id) => google["calendars"].AsArray().FirstOrDefault(c => (string)c["id"] == id);
+            JsonNode Entry(JsonNode c) => new JsonObject
+            {
+                ["id"] = (string)c["id"], ["summary"] = (string)c["summary"], ["colorId"] = (string)c["colorId"],
+                ["backgroundColor"] = (string)google["colors"][(string)c["colorId"]]
+            };
+            JsonNode answer = path switch
+            {
+                ["users", "me", "calendarList"] => new JsonObject { ["items"] = new JsonArray(google["calendars"].AsArray().Select(Entry).ToArray()) },
+                ["users", "me", "calendarList", var id] when Calendar(id) != null => Entry(Calendar(id)),
+                ["colors"] => new JsonObject { ["calendar"] = new JsonObject(google["colors"].AsObject().Select(c => KeyValuePair.Create(c.Key, (JsonNode)new JsonObject { ["background"] = (string)c.Value, ["foreground"] = "#000000" }))) },
+                ["calendars", var id, "events"] when Calendar(id) != null => new JsonObject
+                {
+                    ["items"] = new JsonArray(Events(DateTimeOffset.Parse(query["timeMin"]), DateTimeOffset.Parse(query["timeMax"]), Calendar(id)["events"]).Select(e => (JsonNode)new JsonObject
+                    {
+                        ["id"] = (string)e.Event["id"], ["summary"] = (string)e.Event["subject"], ["location"] = (string)e.Event["location"],
+                        ["description"] = (string)e.Event["description"],
+                        ["start"] = GoogleTime(e.Event, e.Start), ["end"] = GoogleTime(e.Event, e.End)
+                    }).ToArray())
+                },
+                _ => null
+            };
+            return answer == null ? (404, "application/json", "{\"error\":{\"code\":404,\"message\":\"Not Found\"}}") : (200, "application/json", answer.ToJsonString());
+        }
+
+        /// <summary>An all-day event's date alone, else its time with the file zone's offset.</summary>
+        private JsonNode GoogleTime(JsonNode calendarEvent, DateTimeOffset utc) => (bool?)calendarEvent["isAllDay"] == true
+            ? new JsonObject { ["date"] = TimeZoneInfo.ConvertTime(utc, zone).ToString("yyyy-MM-dd") }
+            : new JsonObject { ["dateTime"] = TimeZoneInfo.ConvertTime(utc, zone).ToString("yyyy-MM-dd'T'HH:mm:ssK") };
 
         private string EwsFindItem(XDocument request)
         {

@@ -36,9 +36,23 @@ namespace Finkit.ManicTime.Client.Views
 
         protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
+        public bool IsRefreshing { get; set; }
+        public bool ShowCancelButton { get; set; }
+        /// <summary>The window that shows the page.</summary>
+        public object WindowHost { get; set; }
+
+        /// <summary>Raised when the page asks its window to close with the given button.</summary>
+        public event Action<Finkit.ManicTime.Client.MessageButtons> CloseRequested;
+
         public virtual void OnViewLoaded(bool isReloaded)
         {
         }
+
+        protected virtual void OnCancel()
+        {
+        }
+
+        protected void OnCloseRequested(Finkit.ManicTime.Client.MessageButtons button) => CloseRequested?.Invoke(button);
 
         public abstract Task<bool> CanMoveToNextPage();
 
@@ -48,6 +62,25 @@ namespace Finkit.ManicTime.Client.Views
     public static class HelpTopics
     {
         public const string DisplayTabs = "DisplayTabs";
+    }
+}
+
+namespace Finkit.ManicTime.Client
+{
+    public enum MessageButtons
+    {
+        Ok,
+        Cancel
+    }
+
+    public static class ViewHelper
+    {
+        /// <summary>The stand-in shows no window: the error goes to the log.</summary>
+        public static void ShowError(object windowHost, Exception error)
+        {
+            if (error != null)
+                Finkit.ManicTime.Shared.Logging.ApplicationLog.WriteError(error);
+        }
     }
 }
 
@@ -68,6 +101,7 @@ namespace Finkit.ManicTime.Common
     public static class WebTopics
     {
         public const string HelpAddExchangeTimeline = "HelpAddExchangeTimeline";
+        public const string HelpAddGoogleTimeline = "HelpAddGoogleTimeline";
     }
 
     public static class Clock
@@ -143,6 +177,15 @@ namespace Finkit.ManicTime.Shared.AppSettings
 
 namespace Finkit.ManicTime.Shared.Helpers
 {
+    public static class EnumerableExtensions
+    {
+        public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+    }
+
     public static class ThreadHelper
     {
         public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());

@@ -1,15 +1,14 @@
-using Oblatix.ManicTime.Shared.AttributeInjection;
 using System;
 using System.Linq;
 using System.Windows;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
@@ -133,7 +132,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             this.googleCalendarService = googleCalendarService;
             Name = Translation.Current["Google Calendar"];
             Title = Translation.Current["Google Calendar"];
-            HelpTopic = Oblatix.ManicTime.Common.WebTopics.HelpAddGoogleTimeline;
+            HelpTopic = Finkit.ManicTime.Common.WebTopics.HelpAddGoogleTimeline;
             AuthorizeCommand = new DelegateCommand(Authorize);
         }
 
@@ -251,10 +250,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // A new timeline cannot be saved before sign-in has produced a credential.
                 if (credential == null)
                     return false;
-                googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create("Plugin.Timeline_Google.name", "GoogleCalendar");
+                googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.SourceTypeName, GoogleCalendarPlugin.TimelineTypeName);
                 googleCalendarTimeline.SourceAddress = "";
                 googleCalendarTimeline.TimelineKey = timelineKey;
-                googleCalendarTimeline.SourceTypeName = "Plugin.Timeline_Google.name";
+                googleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             }
             else
             {
