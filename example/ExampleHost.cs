@@ -33,7 +33,8 @@ namespace Example
     public sealed class ExampleHost : IDisposable
     {
         public static readonly string[] PartNames = { "Plugins.Socket", "Plugins.Brave", "Plugins.Acrobat", "Plugins.FileExplorer", "Plugins.CustomTitle",
-            "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar" };
+            "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar",
+            "ClientPlugins.Timelines.OutlookCalendar" };
 
         private readonly ServiceProvider provider;
         private readonly List<object> plugins = new();

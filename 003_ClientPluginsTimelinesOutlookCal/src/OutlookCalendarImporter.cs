@@ -15,8 +15,6 @@ using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 
-using ManicTime.Api;
-
 namespace ClientPlugins.Timelines.OutlookCalendar;
 
 //https://learn.microsoft.com/en-us/previous-versions/office/developer/office-2007/bb385462(v=office.12)?redirectedfrom=MSDN

@@ -102,6 +102,7 @@ namespace Finkit.ManicTime.Common
     {
         public const string HelpAddExchangeTimeline = "HelpAddExchangeTimeline";
         public const string HelpAddGoogleTimeline = "HelpAddGoogleTimeline";
+        public const string HelpAddOutlookTimeline = "HelpAddOutlookTimeline";
     }
 
     public static class Clock
@@ -113,6 +114,24 @@ namespace Finkit.ManicTime.Common
     {
         /// <summary>The start of a day number: that date (whole days counted from the first) plus the shift.</summary>
         public static DateTime AsStartDateTime(int day, TimeSpan dayStartShift) => DateTime.MinValue.AddDays(day) + dayStartShift;
+    }
+}
+
+namespace Finkit.ManicTime.Common.Win32.COM
+{
+    public static class MarshalEx
+    {
+        /// <summary>There is no running object table here, so no running object is ever found.</summary>
+        public static object GetActiveObject(string progId) =>
+            throw new System.Runtime.InteropServices.COMException($"No running object for {progId}: there is no COM here.");
+    }
+}
+
+namespace Finkit.ManicTime.Client.Helpers
+{
+    public static class TimelineDefaults
+    {
+        public const int UpdateIntervalSeconds = 600;
     }
 }
 
@@ -152,7 +171,13 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 
         public DayStartShift(TimeSpan shift) => this.shift = shift;
 
-        public static explicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift.shift;
+        public static implicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift.shift;
+    }
+
+    public static class DateTimeHelper
+    {
+        /// <summary>The day that an unshifted time (a calendar's own date and time) falls on.</summary>
+        public static DateTime FromUnshiftedDateTime(this DateTime time) => time.Date;
     }
 
     public static class DayStartShiftAppSettingsExtensions
@@ -197,6 +222,18 @@ namespace Finkit.ManicTime.Shared.Helpers
 
         /// <summary>The opaque colour of a "#rrggbb" text.</summary>
         public static int ToArgb(string color) => unchecked((int)0xFF000000) | int.Parse(color.TrimStart('#'), NumberStyles.HexNumber);
+    }
+
+    public static class RandomColorGenerator
+    {
+        /// <summary>An opaque colour picked by the text, the same for the same text.</summary>
+        public static int GetRandomColor(string text)
+        {
+            var hash = 2166136261;
+            foreach (var c in text)
+                hash = (hash ^ c) * 16777619;
+            return unchecked((int)(0xFF000000 | hash & 0xFFFFFF));
+        }
     }
 
     public static class SharedDateTimeHelper

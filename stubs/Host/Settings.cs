@@ -25,6 +25,9 @@ namespace Finkit.ManicTime.Shared.AppSettings
 
         public IGlobalAppSettingsSnapshot GetSnapshot() => this;
 
+        /// <summary>The settings do not change here, so every snapshot is the same.</summary>
+        public IGlobalAppSettingsSnapshot GetSnapshot(object context, bool refresh) => this;
+
         public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> onChanged) => new Subscription();
 
         public T Get<T>(string key) => values.TryGetValue(key, out var value) ? value.Deserialize<T>() : default;

@@ -1,6 +1,5 @@
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Client.Helpers;
-using Finkit.ManicTime.Client.ProgressControl;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
