@@ -49,31 +49,31 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 try
                 {
-                var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift();
+                    var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift();
 
-                var result = new Dictionary<Timeline, DayViewLoadResult>();
-                // Timestamps passed in are ignored; every timeline is fetched in full on each
-                // load.
-                foreach (var timeline in timelinesWithTimestamps.Keys)
-                {
-                    var enumerable = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline,
-                        () => timelineEntityFactory.Create<Group>(timeline),
-                        () => timelineEntityFactory.Create<Activity>(timeline),
-                        fromLocalTime, toLocalTime, office365CalenderService, ipe.Decrypt, dayStartShift);
+                    var result = new Dictionary<Timeline, DayViewLoadResult>();
+                    // Timestamps passed in are ignored; every timeline is fetched in full on each
+                    // load.
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
+                    {
+                        var enumerable = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline,
+                            () => timelineEntityFactory.Create<Group>(timeline),
+                            () => timelineEntityFactory.Create<Activity>(timeline),
+                            fromLocalTime, toLocalTime, office365CalenderService, ipe.Decrypt, dayStartShift);
 
-                    // Materialised here so the result holds fixed activities, unsorted, rather
-                    // than a query that would refetch.
-                    var dayViewActivities = enumerable.ToArray();
+                        // Materialised here so the result holds fixed activities, unsorted, rather
+                        // than a query that would refetch.
+                        var dayViewActivities = enumerable.ToArray();
 
-                    // Calendar timelines have no folders, so an empty array is given.
-                    var dayViewLoadResult = new DayViewLoadResult(dayViewActivities, new Folder[0], null);
+                        // Calendar timelines have no folders, so an empty array is given.
+                        var dayViewLoadResult = new DayViewLoadResult(dayViewActivities, new Folder[0], null);
                     
-                    result.Add(timeline, dayViewLoadResult);
-                }
+                        result.Add(timeline, dayViewLoadResult);
+                    }
 
-                // Only reached if every timeline loaded; an exception is reported instead, with a
-                // null result for every timeline.
-                onLoadComplete(result, null);
+                    // Only reached if every timeline loaded; an exception is reported instead, with a
+                    // null result for every timeline.
+                    onLoadComplete(result, null);
                 }
                 catch (Exception ex)
                 {

@@ -324,7 +324,7 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
                         displayName = t.DisplayName,
                         updateInterval = t.UpdateInterval.TotalSeconds,
                         properties = t.Properties
-                    }), new JsonSerializerOptions { WriteIndented = true }));
+                    }), new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
                 return Task.FromResult(new TimelineDto { Timestamp = ++lastTimestamp });
             }
         }
