@@ -9,19 +9,26 @@ namespace Plugins.Tests
     public class SocketTests
     {
         /// <summary>
-        /// Sends the message as an extension does, again every quarter second until the command
-        /// answers (for at most five seconds): the WebSocket library loses a message that comes in
-        /// before the server has opened its session.
+        /// Sends the message as an extension does, on a new connection every quarter second until
+        /// the command answers (for at most fifteen seconds): the WebSocket library drops a message,
+        /// and its connection, when the message comes in before the server has opened its session,
+        /// and the part tries to listen again every ten seconds while the port is busy.
         /// </summary>
         private static string Send(string json, string command)
         {
             _ = Shared.Host;
-            using var client = new ClientWebSocket();
-            Assert.True(client.ConnectAsync(new Uri("ws://127.0.0.1:9293/"), CancellationToken.None).Wait(30_000));
             var answer = "none";
-            for (var i = 0; i < 20 && answer == "none"; i++)
+            for (var attempt = 0; attempt < 60 && answer == "none"; attempt++)
             {
-                Assert.True(client.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None).Wait(30_000));
+                using var client = new ClientWebSocket();
+                try
+                {
+                    client.ConnectAsync(new Uri("ws://127.0.0.1:9293/"), CancellationToken.None).Wait(10_000);
+                    client.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None).Wait(10_000);
+                }
+                catch (AggregateException)
+                {
+                }
                 Thread.Sleep(250);
                 answer = Shared.Host.Execute(command);
             }
