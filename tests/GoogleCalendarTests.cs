@@ -4,7 +4,6 @@ using System.Linq;
 using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
 using Xunit;
 
@@ -49,7 +48,7 @@ namespace Plugins.Tests
         public void A_group_takes_its_calendars_palette_colour_and_summary_and_names_its_events_by_it()
         {
             _ = Shared.Host;
-            var importer = new GoogleCalendarImporter(new GoogleCalendarService(Path.Combine(Shared.DataDir, "Plugins", "ClientPlugins.Timelines.GoogleCalendar")), new GlobalAppSettings(null));
+            var importer = new GoogleCalendarImporter(new GoogleCalendarService(Path.Combine(Shared.DataDir, "Plugins", "ClientPlugins.Timelines.GoogleCalendar")));
 
             var activity = importer.GetEvents("google-timeline-1", () => new Group(), () => new Activity(), new[] { "work@example.org" },
                 new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)).Single();

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
@@ -18,12 +17,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     {
 
         private readonly GoogleCalendarService calendarService;
-        private readonly GlobalAppSettings appSettings;
 
-        public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, GlobalAppSettings globalAppSettings)
+        public GoogleCalendarImporter(GoogleCalendarService googleCalendarService)
         {
             calendarService = googleCalendarService;
-            appSettings = globalAppSettings;
         }
 
         public Activity[] GetEvents(string timelineKey, Func<Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)

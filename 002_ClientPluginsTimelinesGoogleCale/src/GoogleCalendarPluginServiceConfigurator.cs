@@ -21,7 +21,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton(new GoogleCalendarService(pluginContext.ContentDir));
             services.AddSingleton<GoogleCalendarActivityFetcher>();
             services.AddSingleton<GoogleCalendarDayViewLoader>();
-            // The importer takes the calendar service and app settings from the container.
+            // The importer takes the calendar service from the container.
             services.AddSingleton<GoogleCalendarImporter>();
             // Transient, so each opening of the add-timeline wizard gets a fresh view model.
             services.AddTransient<AddGoogleCalendarTimelineViewModel>();
