@@ -24,9 +24,10 @@ namespace Plugins.Tests
         {
             Assert.Equal(Lines(
                 "2026-12-14 09:00 - 2026-12-14 10:30 | Planning (Room 4) [Team,Plans] | ExchangeCalendar",
+                "2026-12-14 00:00 - 2026-12-15 00:00 | Holiday | ExchangeCalendar | inactive",
                 "2026-12-15 13:00 - 2026-12-15 14:00 | Review | ExchangeCalendar",
-                "2026-12-14 00:00 - 2026-12-16 00:00 | Holiday | ExchangeCalendar | inactive",
-                "3 activities"), Shared.Host.Execute("activities Office 365 2026-12-14 2026-12-15"));
+                "2026-12-15 00:00 - 2026-12-16 00:00 | Offsite | ExchangeCalendar | inactive",
+                "4 activities"), Shared.Host.Execute("activities Office 365 2026-12-14 2026-12-15"));
         }
 
         [Fact]
@@ -41,7 +42,8 @@ namespace Plugins.Tests
         [Fact]
         public void An_all_day_item_shows_only_on_its_own_day_and_a_meeting_is_clipped_to_the_view()
         {
-            Assert.Equal(Lines("2026-12-15 13:00 - 2026-12-15 14:00 | Review | ExchangeCalendar", "1 activities"),
+            Assert.Equal(Lines("2026-12-15 13:00 - 2026-12-15 14:00 | Review | ExchangeCalendar",
+                "2026-12-15 00:00 - 2026-12-16 00:00 | Offsite | ExchangeCalendar | inactive", "2 activities"),
                 Shared.Host.Execute("dayview Office 365 2026-12-15 2026-12-16"));
             Assert.Equal(Lines("2026-12-15 13:30 - 2026-12-15 14:00 | Review | ExchangeCalendar", "1 activities"),
                 Shared.Host.Execute("dayview Exchange 2026-12-15T13:30 2026-12-15T18:00"));

@@ -41,15 +41,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            // The days run from the start of startDate to the start of the day after endDate, with
-            // the day start shift from settings.
+            // The importer reads one day at a time: each day runs from its shifted start to the
+            // next day's shifted start, with the day start shift from settings.
             var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift();
-            var activities = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline,
-                () => timelineEntityFactory.Create<Group>(timeline),
-                () => timelineEntityFactory.Create<Activity>(timeline),
-                WindowsDayStartShiftHelper.AsStartDateTime(startDate, dayStartShift),
-                WindowsDayStartShiftHelper.AsStartDateTime(endDate + 1, dayStartShift),
-                office365CalenderService, ipe.Decrypt, dayStartShift);
+            var activities = new List<Activity>();
+            for (var d = startDate; d <= endDate; d++)
+                activities.AddRange(ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline,
+                    () => timelineEntityFactory.Create<Group>(timeline),
+                    () => timelineEntityFactory.Create<Activity>(timeline),
+                    WindowsDayStartShiftHelper.AsStartDateTime(d, dayStartShift),
+                    WindowsDayStartShiftHelper.AsStartDateTime(d + 1, dayStartShift),
+                    office365CalenderService, ipe.Decrypt, dayStartShift));
             // OrderBy buffers every activity before yielding the first, so the list is sorted by
             // end time rather than in calendar order.
             var enumerable = activities.OrderBy(a => a.EndTime);
