@@ -90,10 +90,10 @@ namespace Example
                 {
                     foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                     {
-                        var funcs = type.GetConstructors().Single().GetParameters()
-                            .Where(p => p.ParameterType.IsGenericType && p.ParameterType.GetGenericTypeDefinition() == typeof(Func<>))
-                            .Select(p => MakeFactory(p.ParameterType.GetGenericArguments()[0]));
-                        plugins.Add(ActivatorUtilities.CreateInstance(provider, type, funcs.Prepend(context).ToArray()));
+                        var arguments = type.GetConstructors().Single().GetParameters()
+                            .Where(p => p.ParameterType == typeof(PluginContext) || p.ParameterType.IsGenericType && p.ParameterType.GetGenericTypeDefinition() == typeof(Func<>))
+                            .Select(p => p.ParameterType == typeof(PluginContext) ? context : MakeFactory(p.ParameterType.GetGenericArguments()[0]));
+                        plugins.Add(ActivatorUtilities.CreateInstance(provider, type, arguments.ToArray()));
                     }
                 }
                 catch (Exception ex)

@@ -10,6 +10,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
@@ -39,8 +40,8 @@ namespace CalendarServers
         {
             string Option(string name) => args[Array.IndexOf(args, name) + 1];
             using var server = new CalendarServer(Option("--urls"), Option("--data"));
-            Console.WriteLine($"listening on {Option("--urls")}; Enter stops");
-            Console.ReadLine();
+            Console.WriteLine($"listening on {Option("--urls")}; Ctrl+C or kill stops");
+            Thread.Sleep(Timeout.Infinite);
         }
 
         private async Task Serve()
