@@ -50,7 +50,6 @@ namespace Example
             IServiceCollection services = new ServiceCollection();
             services.AddLogging();
             services.AddSingleton(settings);
-            services.AddSingleton(registry);
             services.AddSingleton<ITimelineTypeRegistry>(registry);
             services.AddSingleton<ISourceTypeRegistry>(registry);
             services.AddSingleton<ITimelineFactory>(registry);

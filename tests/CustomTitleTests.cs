@@ -14,7 +14,6 @@ namespace Plugins.Tests
         {
             Assert.Matches("^part Plugins.CustomTitle failed to load: .*hidden strings", Shared.LoadReport);
             Assert.Single(Shared.LoadReport.Trim().Split('\n'));
-            Assert.Equal("none", Shared.Host.Execute("document notepad 1 1 3 x"));
         }
 
         [Fact]

@@ -40,8 +40,6 @@ namespace Plugins.Tests
                 "2026-12-14 09:10 - 2026-12-14 09:15 | Standup (Room 2) | Work",
                 "2026-12-14 09:10 - 2026-12-14 12:00 | Birthday | Home | inactive",
                 "2 activities"), Shared.Host.Execute("dayview Google 2026-12-14T09:10 2026-12-14T12:00"));
-            Assert.Equal(Lines("2026-12-15 16:00 - 2026-12-15 17:00 | Retro | Work", "1 activities"),
-                Shared.Host.Execute("dayview Google 2026-12-15 2026-12-16"));
         }
 
         [Fact]

@@ -10,6 +10,7 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using ManicTime.Office365Calendar;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {

@@ -1,3 +1,4 @@
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Win32;
 using ManicTime.Client.Plugins.Brave;
 using System;

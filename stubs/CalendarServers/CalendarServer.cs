@@ -143,7 +143,7 @@ namespace CalendarServers
             {
                 ["users", "me", "calendarList"] => new JsonObject { ["items"] = new JsonArray(google["calendars"].AsArray().Select(Entry).ToArray()) },
                 ["users", "me", "calendarList", var id] when Calendar(id) != null => Entry(Calendar(id)),
-                ["colors"] => new JsonObject { ["calendar"] = new JsonObject(google["colors"].AsObject().Select(c => KeyValuePair.Create(c.Key, (JsonNode)new JsonObject { ["background"] = (string)c.Value, ["foreground"] = "#000000" }))) },
+                ["colors"] => new JsonObject { ["calendar"] = new JsonObject(google["colors"].AsObject().Select(c => KeyValuePair.Create(c.Key, (JsonNode)new JsonObject { ["background"] = (string)c.Value }))) },
                 ["calendars", var id, "events"] when Calendar(id) != null => new JsonObject
                 {
                     ["items"] = new JsonArray(Events(DateTimeOffset.Parse(query["timeMin"]), DateTimeOffset.Parse(query["timeMax"]), Calendar(id)["events"]).Select(e => (JsonNode)new JsonObject

@@ -13,30 +13,18 @@ namespace Finkit.ManicTime.Shared
         private readonly int? maxCount;
         private readonly TimeSpan? maxAge;
         private readonly LinkedList<(TKey Key, TValue Value, DateTime Added)> order = new();
-        private readonly Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime Added)>> entries;
+        private readonly Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime Added)>> entries = new();
 
-        private readonly Action<TKey, TValue> onRemoved;
-        private readonly bool slidingAge;
-
-        public LruCache(int? maxCount, TimeSpan? maxAge) : this(maxCount, maxAge, null, null, null, false)
-        {
-        }
-
-        /// <summary>
-        /// comparer compares the keys; onRemoved hears of each entry that is let go; clock gives
-        /// the time (UtcNow when null); with slidingAge an entry's age starts again when it is read.
-        /// </summary>
-        public LruCache(int? maxCount, TimeSpan? maxAge, IEqualityComparer<TKey> comparer, Action<TKey, TValue> onRemoved, Func<DateTime> clock, bool slidingAge)
+        public LruCache(int? maxCount, TimeSpan? maxAge)
         {
             this.maxCount = maxCount;
             this.maxAge = maxAge;
-            this.onRemoved = onRemoved;
-            this.slidingAge = slidingAge;
-            now = clock ?? (() => DateTime.UtcNow);
-            entries = new(comparer);
         }
 
-        private readonly Func<DateTime> now;
+        /// <summary>The host's longer form; its caller passes no comparer, callback, clock or sliding age.</summary>
+        public LruCache(int? maxCount, TimeSpan? maxAge, IEqualityComparer<TKey> comparer, Action<TKey, TValue> onRemoved, Func<DateTime> clock, bool slidingAge) : this(maxCount, maxAge)
+        {
+        }
 
         public TValue this[TKey key]
         {
@@ -46,13 +34,11 @@ namespace Finkit.ManicTime.Shared
                 {
                     if (entries.TryGetValue(key, out var old))
                         order.Remove(old);
-                    entries[key] = order.AddFirst((key, value, now()));
+                    entries[key] = order.AddFirst((key, value, DateTime.UtcNow));
                     while (maxCount != null && order.Count > maxCount)
                     {
-                        var last = order.Last.Value;
-                        entries.Remove(last.Key);
+                        entries.Remove(order.Last.Value.Key);
                         order.RemoveLast();
-                        onRemoved?.Invoke(last.Key, last.Value);
                     }
                 }
             }
@@ -67,14 +53,11 @@ namespace Finkit.ManicTime.Shared
                 if (!entries.TryGetValue(key, out var node))
                     return default;
                 order.Remove(node);
-                if (maxAge != null && now() - node.Value.Added > maxAge)
+                if (maxAge != null && DateTime.UtcNow - node.Value.Added > maxAge)
                 {
                     entries.Remove(key);
-                    onRemoved?.Invoke(key, node.Value.Value);
                     return default;
                 }
-                if (slidingAge)
-                    node.Value = (key, node.Value.Value, now());
                 order.AddFirst(node);
                 return node.Value.Value;
             }

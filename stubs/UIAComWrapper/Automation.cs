@@ -21,8 +21,6 @@ namespace UIAComWrapper
 
         internal static ControlType FromName(string name) =>
             new[] { Pane, Group, Edit, ToolBar, Button }.FirstOrDefault(t => t.name == name) ?? new ControlType(name);
-
-        public override string ToString() => name;
     }
 
     public sealed class AutomationPattern

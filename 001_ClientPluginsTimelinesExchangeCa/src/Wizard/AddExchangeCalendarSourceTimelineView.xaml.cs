@@ -1,4 +1,5 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
+using Finkit.ManicTime.Client.Helpers;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Shared.Helpers;

@@ -1,4 +1,7 @@
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Win32;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 using Microsoft.Extensions.Logging;
 using Plugins.Common;
 using System;

@@ -1,4 +1,5 @@
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 using Microsoft.Extensions.Logging;
 using Plugins.Common;
 using System;
