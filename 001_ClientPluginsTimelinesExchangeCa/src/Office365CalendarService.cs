@@ -77,13 +77,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
             // Each cache byte becomes an int from 0 to 255 for storage on the timeline.
             timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(a => (int) a).ToArray();
+            timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
 
             // Blocks until the save completes. Copying the returned timestamp back keeps the
             // in-memory timeline in step with the stored one, so later saves of this object start
             // from the current timestamp.
             var timelineDto = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result; // to mantain timestamp
             timeline.Timestamp = timelineDto.Timestamp;
-            timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
         }
     }
 }
