@@ -1,6 +1,11 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Linq;
+using System.Threading;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Views;
+using Google.Apis.Calendar.v3;
 using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
@@ -62,6 +67,46 @@ namespace Plugins.Tests
         {
             Assert.StartsWith("error: ", Shared.Host.Execute("dayview Google unknown calendar 2026-12-14 2026-12-15"));
             Assert.Contains("NotFound", Shared.Host.Execute("activities Google unknown calendar 2026-12-14 2026-12-15"));
+        }
+
+        /// <summary>Runs what is posted to it at once and keeps what an async void method throws.</summary>
+        private sealed class CatchingContext : SynchronizationContext
+        {
+            public Exception Thrown;
+            public readonly ManualResetEventSlim Completed = new();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); } catch (Exception ex) { Thrown = ex; }
+            }
+
+            public override void OperationCompleted() => Completed.Set();
+        }
+
+        [Fact]
+        public void Editing_a_timeline_while_the_server_cannot_be_reached_shows_the_error()
+        {
+            _ = Shared.Host;
+            var timeline = new GoogleCalendarTimeline(null, GoogleCalendarPlugin.TimelineTypeName, "Google", null) { DisplayName = "Google", TimelineKey = "google-timeline-1" };
+            var model = new AddGoogleCalendarTimelineViewModel(null, new GoogleCalendarService(Path.Combine(Shared.DataDir, "Plugins", "ClientPlugins.Timelines.GoogleCalendar")))
+                { State = new TimelineEditorWizardState { EditedTimeline = timeline } };
+            var serverUrl = Environment.GetEnvironmentVariable(CalendarService.BaseAddressSetting);
+            var context = new CatchingContext();
+            try
+            {
+                Environment.SetEnvironmentVariable(CalendarService.BaseAddressSetting, "http://127.0.0.1:1/");
+                SynchronizationContext.SetSynchronizationContext(context);
+                model.OnViewLoaded(false);
+                Assert.True(context.Completed.Wait(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(null);
+                Environment.SetEnvironmentVariable(CalendarService.BaseAddressSetting, serverUrl);
+            }
+
+            Assert.Null(context.Thrown);
+            Assert.IsType<HttpRequestException>(model.Error);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             if (CalendarColors == null)
                 await FetchCalendarColors(timelineKey);
 
-            var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
             var events =
                 await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
@@ -91,7 +91,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
             var calendarList = await GoogleApiService.GetCalendarListAsync(service);
             return calendarList.Items.Select(CalendarListEntryToListItem).ToArray();
@@ -99,7 +99,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private async Task FetchCalendarColors(string timelineKey)
         {
-            var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
             CalendarColors = await GoogleApiService.GetColorsAsync(service);
         }

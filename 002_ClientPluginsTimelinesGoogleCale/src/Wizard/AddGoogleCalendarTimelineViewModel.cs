@@ -147,7 +147,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!isNewTimeline)
             {
                 Title = (string.IsNullOrEmpty(State.EditedTimeline.DisplayName)) ? Translation.Current["NewTimelineWindow_DisplayNameDefault"] : State.EditedTimeline.DisplayName;
-                await LoadCalendarList();
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
             // Sign-in is offered only for new timelines, because an edited one keeps its existing
             // key.
@@ -182,15 +189,18 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 cancellationTokenSource = null;
             }
 
-            // Runs after success, cancel or failure alike; any failure here replaces the shown
-            // error.
-            try
+            // Runs only once sign-in has given a credential, so a cancelled or failed sign-in does
+            // not ask again; any failure here replaces the shown error.
+            if (credential != null)
             {
-                await LoadCalendarList();
-            }
-            catch (Exception ex)
-            {
-                Error = ex;
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
             // Raised explicitly, because ConnectionSuccessful also depends on credential, which
             // has no change notification.
@@ -264,9 +274,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Every save resets the refresh interval to 5 minutes, also for edited timelines.
             googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(5.0);
             GoogleCalendarListItem[] 
-                source = CalendarList.Where(item => item.IsChecked).ToArray();
-            // At least one calendar must be checked; the message key is passed on as the error
-            // text.
+                source = (CalendarList ?? new GoogleCalendarListItem[0]).Where(item => item.IsChecked).ToArray();
+            // At least one calendar must be checked, also when the list failed to load; the message
+            // key is passed on as the error text.
             if (!source.Any())
             {
                 Error = new ArgumentException("GoogleCalendar_ConfigurationPage_AtLeastOneSelected");
