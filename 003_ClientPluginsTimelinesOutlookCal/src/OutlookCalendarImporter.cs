@@ -98,7 +98,7 @@ public static class OutlookCalendarImporter
 
             // This is a coarse Outlook-side filter with values formatted in the general short
             // date/time pattern. The exact overlap test is done per item below.
-            var filter = $"[End] < \'{to:g}\' and [Start] > \'{from:g}\'";
+            var filter = $"[Start] < \'{to:g}\' and [End] > \'{from:g}\'";
 
             foreach (var olCal in outlookCalendars)
             {
@@ -214,6 +214,7 @@ public static class OutlookCalendarImporter
                     outlookItem = InvokeMember(outlookRestricted, "GetNext", BindingFlags.InvokeMethod, null);
                 }
 
+                Marshal.ReleaseComObject(outlookRestricted);
                 Marshal.ReleaseComObject(outlookItems);
                 Marshal.ReleaseComObject(calendarItem);
             }
@@ -239,7 +240,7 @@ public static class OutlookCalendarImporter
             // This always starts or attaches to Outlook through the ProgID, without looking for an
             // active object first.
             olkApp = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application")!)!;
-            var outlookNameSpace = olkApp.GetType().InvokeMember("GetNamespace", System.Reflection.BindingFlags.GetProperty, null, olkApp, Array.Empty<object>());
+            var outlookNameSpace = olkApp.GetType().InvokeMember("GetNamespace", System.Reflection.BindingFlags.InvokeMethod, null, olkApp, new object[] { "MAPI" });
             var outlookFolders = outlookNameSpace.GetType().InvokeMember("Folders", System.Reflection.BindingFlags.GetProperty, null, outlookNameSpace, Array.Empty<object>());
             var result = new List<OutlookCalendarFolder>();
             GetOutlookFolders(result, "", outlookFolders, 0);

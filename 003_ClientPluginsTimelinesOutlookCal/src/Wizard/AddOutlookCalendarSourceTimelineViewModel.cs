@@ -60,6 +60,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
 				outlookCalendars = value;
 				OnPropertyChanged(nameof(OutlookCalendars));
+				OnPropertyChanged(nameof(MultipleCalendars));
 			}
 		}
 		List<OutlookCalendarModelItem> outlookCalendars;
