@@ -62,5 +62,15 @@ namespace Plugins.Tests
             Assert.Null(cache.GetOrClearFromCache(new ApplicationInfo { ProcessName = "word", ProcessId = 5, WindowHandle = new IntPtr(1), WindowTitle = "b.docx" }));
             Assert.False(cache.CheckJumpListFileRetryExceeded(false));
         }
+
+        [Fact]
+        public void A_rule_with_a_malformed_pattern_is_skipped_rather_than_failing_every_lookup()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "Plugins", "CustomTitle")).FullName;
+            File.WriteAllText(Path.Combine(folder, "rules.csv"), "notepad\t(unclosed" + Environment.NewLine + "notepad\t(x)\t\t\t(unclosed");
+            using var retriever = new CustomTitleRetreiver(folder, folder, null);
+
+            Assert.Null(retriever.GetDocument(new ApplicationInfo { ProcessName = "notepad", ProcessId = 5, WindowHandle = new IntPtr(1), WindowTitle = "x - Notepad" }));
+        }
     }
 }

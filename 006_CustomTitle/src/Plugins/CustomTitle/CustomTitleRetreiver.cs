@@ -100,7 +100,17 @@ namespace Plugins.CustomTitle
                     }
                     else
                     {
-                        var match = System.Text.RegularExpressions.Regex.Match(application.WindowTitle, rule.GroupPattern);
+                        Match match;
+                        try
+                        {
+                            match = System.Text.RegularExpressions.Regex.Match(application.WindowTitle, rule.GroupPattern);
+                        }
+                        catch (ArgumentException e)
+                        {
+                            // A malformed pattern skips only this rule, as GetLabel does.
+                            ApplicationLog.WriteError(e);
+                            continue;
+                        }
 
                         if (match.Success
                             && match.Groups.Count >= 2)
@@ -129,8 +139,17 @@ namespace Plugins.CustomTitle
                         }
                         else
                         {
-                            var match = System.Text.RegularExpressions.Regex.Match(application.WindowTitle,
-                                rule.NamePattern);
+                            Match match;
+                            try
+                            {
+                                match = System.Text.RegularExpressions.Regex.Match(application.WindowTitle,
+                                    rule.NamePattern);
+                            }
+                            catch (ArgumentException e)
+                            {
+                                ApplicationLog.WriteError(e);
+                                continue;
+                            }
 
                             if (match.Success
                                 && match.Groups.Count >= 2)
@@ -223,9 +242,19 @@ namespace Plugins.CustomTitle
 
         public void Dispose()
         {
+            CustomTitleFileWatcher watcher;
             lock (synchronizationObject)
             {
-                DisableFileWatcherAndSubscriptions();
+                watcher = customTitleFileWatcher;
+                customTitleFileWatcher = null;
+            }
+
+            // Stopped outside the lock: a change event holds the watcher's lock while FileChanged
+            // waits for this one, so stopping under it could deadlock both threads.
+            if (watcher != null)
+            {
+                watcher.Stop();
+                watcher.Changed -= FileChanged;
             }
         }
 

@@ -135,7 +135,18 @@ public class JumpListRecentFileRetriever
                 if (lastWriteTime <= destinationWithTimestamp.Timestamp)
                     continue;
             }
-            AutomaticDestination automaticDestination = JumpList.JumpList.LoadAutoJumplist(entry.FilePath);
+            AutomaticDestination automaticDestination;
+            try
+            {
+                automaticDestination = JumpList.JumpList.LoadAutoJumplist(entry.FilePath);
+            }
+            catch (Exception ex)
+            {
+                // A corrupt or locked file is skipped and tried again on the next refresh; the
+                // other files and the expiry cleanup go on.
+                ApplicationLog.WriteError(ex);
+                continue;
+            }
             destinationsByAppId[entry.AppId] = new AutomaticDestinationWithTimestamp(automaticDestination, entry.LastWriteTime);
         }
         // Keys are copied into an array first because removing from the dictionary while
