@@ -1,15 +1,15 @@
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
+using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Client.Views;
-using Google.Apis.Calendar.v3;
-using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.Helpers;
+using Google.Apis.Calendar.v3;
 using Xunit;
 
 namespace Plugins.Tests
