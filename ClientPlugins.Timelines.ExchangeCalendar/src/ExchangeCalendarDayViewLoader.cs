@@ -32,13 +32,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
             this.office365CalenderService = office365CalenderService;
-            this.ipe = iIpe;
+            this.ipe = ipe;
             this.globalAppSettings = globalAppSettings;
         }
 

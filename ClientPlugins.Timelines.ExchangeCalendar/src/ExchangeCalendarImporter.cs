@@ -65,7 +65,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             List<Activity> activities = new List<Activity>();
             // Throws if the mailbox's time zone id is not known to the local system.
-            TimeZoneInfo tzI = TimeZoneInfo.FindSystemTimeZoneById(timeZoneSetting.TimeZone);
+            TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(timeZoneSetting.TimeZone);
 
             for (int i = 0; i < calendarItems.Length; i++)
             {
@@ -77,7 +77,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     continue;
                 // A null result means the item falls outside the shifted range. All-day items skip
                 // this check and use from..to instead.
-                var times = CalendarItemService.GetTimes(calendarItem, tzI, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
+                var times = CalendarItemService.GetTimes(calendarItem, timeZone, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
                 if (!calendarItem.IsAllDay && times == null)
                     continue;
 

@@ -54,14 +54,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 .Build();
             try
             {
-                ((IClientApplicationBase)app).UserTokenCache.SetBeforeAccess(BeforeAccessNotification);
+                app.UserTokenCache.SetBeforeAccess(BeforeAccessNotification);
                 // Reads the saved cache; if it is empty or unreadable no account is found and
                 // silent acquisition asks for UI.
-                var accounts = await ((IClientApplicationBase)app).GetAccountsAsync().ConfigureAwait(false);
+                var accounts = await app.GetAccountsAsync().ConfigureAwait(false);
 
 
-                ((IClientApplicationBase)app).UserTokenCache.SetAfterAccess(AfterAccessNotification);
-                var result = await ((IClientApplicationBase)app)
+                app.UserTokenCache.SetAfterAccess(AfterAccessNotification);
+                var result = await app
                     .AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                     .ExecuteAsync();
                 // _tokenCache now holds the cache as changed by the silent call, or the loaded one

@@ -121,7 +121,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             Office365Credentials credentials, 
             Office365Authentication authentication,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             this._timelineFactory = timelineFactory;
@@ -129,7 +129,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             this._authentication = authentication;
             this._credentials = credentials;
             this._office365CalenderService = office365CalenderService;
-            this._ipe = iIpe;
+            this._ipe = ipe;
             this._globalAppSettings = globalAppSettings;
             
             this.Name = Translation.Current["MicrosoftExchangeCalendar"];
@@ -213,10 +213,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             return Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
             {
-                int interval;
                 // An empty or non-numeric interval is replaced with "5" rather than blocking the
                 // page. A numeric value, including zero or a negative one, is kept as entered.
-                if (string.IsNullOrEmpty(UpdateInterval) || !Int32.TryParse(UpdateInterval, out interval))
+                if (string.IsNullOrEmpty(UpdateInterval) || !Int32.TryParse(UpdateInterval, out _))
                     UpdateInterval = "5";
 
                 if (!IsConnectionValid())
@@ -240,7 +239,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
             else
             {
-                return ColorHelper.RgbValuesToColor((byte)185, (byte)100, (byte)255);
+                return ColorHelper.RgbValuesToColor(185, 100, 255);
             }
         }
 
