@@ -27,30 +27,30 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             // Blocks on the task with .Result, so this call waits until every calendar's events
             // are fetched.
-            return (calendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result)
-                .SelectMany((a =>
+            return calendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result
+                .SelectMany(calendar =>
             {
                 Group group = createGroup();
-                group.SourceId = a.Id;
-                group.Color = a.Color;
-                group.DisplayName = a.Title;
+                group.SourceId = calendar.Id;
+                group.Color = calendar.Color;
+                group.DisplayName = calendar.Title;
                 group.DisplayKey = group.DisplayName;
                 // Kept events are all-day ones, or timed ones that overlap from..to.
-                return a.CalendarEvents
-                    .Where(b => b.IsAllDay
-                        || (b.StartTime.DateTime < to && b.EndTime.DateTime > from))
-                    .Select(b =>
+                return calendar.CalendarEvents
+                    .Where(calendarEvent => calendarEvent.IsAllDay
+                        || (calendarEvent.StartTime.DateTime < to && calendarEvent.EndTime.DateTime > from))
+                    .Select(calendarEvent =>
                     {
                         Activity activity = createActivity();
                         // Prefixing the group id keeps the source id distinct when two calendars
                         // share an event id.
-                        activity.SourceId = $"{group.GroupId}/{b.Id}";
-                        activity.DisplayName = $"{b.Summary}{((!string.IsNullOrEmpty(b.Location)) ? $" ({b.Location})" : "")}";
-                        string description = b.Description;
+                        activity.SourceId = $"{group.GroupId}/{calendarEvent.Id}";
+                        activity.DisplayName = $"{calendarEvent.Summary}{((!string.IsNullOrEmpty(calendarEvent.Location)) ? $" ({calendarEvent.Location})" : "")}";
+                        string description = calendarEvent.Description;
                         activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
                         activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
                         activity.Group = group;
-                        if (b.IsAllDay)
+                        if (calendarEvent.IsAllDay)
                         {
                             // All-day events fill the whole requested period rather than their own
                             // dates, and are marked inactive.
@@ -62,12 +62,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         {
                             // Timed events are clipped to from..to; an event from 08:00 to 18:00
                             // queried for 09:00 to 17:00 becomes 09:00 to 17:00.
-                            activity.StartTime = (from > b.StartTime.DateTime) ? from : b.StartTime.DateTime;
-                            activity.EndTime = (to < b.EndTime.DateTime) ? to : b.EndTime.DateTime;
+                            activity.StartTime = (from > calendarEvent.StartTime.DateTime) ? from : calendarEvent.StartTime.DateTime;
+                            activity.EndTime = (to < calendarEvent.EndTime.DateTime) ? to : calendarEvent.EndTime.DateTime;
                         }
                         return activity;
                     });
-            })).ToArray();
+            }).ToArray();
         }
     }
 }

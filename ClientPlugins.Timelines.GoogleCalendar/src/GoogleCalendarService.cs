@@ -47,9 +47,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 // timelineKey is the key under which the token is stored, so each timeline keeps
                 // its own sign-in. The browser opens only when no usable token is stored under
                 // that key.
-                var credentials = await GoogleWebAuthorizationBroker.AuthorizeAsync(secrets, scopes, timelineKey, cancellationToken, _credStore).ConfigureAwait(false);
-
-                return credentials;
+                return await GoogleWebAuthorizationBroker.AuthorizeAsync(secrets, scopes, timelineKey, cancellationToken, _credStore).ConfigureAwait(false);
             }
             catch (ArgumentException)
             {
@@ -64,13 +62,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // Authorization runs on every call and cannot be cancelled. It is fast when a stored
             // token exists.
             var credentials = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-            var service = new CalendarService(new BaseClientService.Initializer
+            return new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credentials,
                 ApplicationName = "MT_GoogleCalendar_Plugin"
             });
-
-            return service;
         }
 
         public async Task<CalendarEventGroup[]>
@@ -83,10 +79,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
             using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
-            var events =
-                await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
-
-            return events;
+            return await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
@@ -114,7 +107,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private GoogleCalendarListItem CalendarListEntryToListItem(CalendarListEntry calendarListEntry)
         {
-            var calendarListItem = new GoogleCalendarListItem
+            return new GoogleCalendarListItem
             {
                 IsChecked = false,
                 Summary = calendarListEntry.Summary,
@@ -122,8 +115,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 Description = calendarListEntry.Description,
                 BackgroundColor = new SolidColorBrush(ParseColorId(ColorHelper.ToArgb(calendarListEntry.BackgroundColor))),
             };
-
-            return calendarListItem;
         }
     }
 }

@@ -213,13 +213,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             GoogleCalendarTimeline timeline = (GoogleCalendarTimeline)State.EditedTimeline;
             if (timeline == null)
             {
-                GoogleCalendarListItem[] obj = await googleCalendarService.GetCalendarList(timelineKey);
-                CalendarList = obj;
+                CalendarList = await googleCalendarService.GetCalendarList(timelineKey);
             }
             else
             {
-                GoogleCalendarListItem[] array = await googleCalendarService.GetCalendarList(timeline.TimelineKey);
-                CalendarList = array;
+                CalendarList = await googleCalendarService.GetCalendarList(timeline.TimelineKey);
                 // Restores earlier choices by Id. Saved Ids that are no longer in the list are not
                 // restored and are dropped on the next save.
                 if (timeline.CalendarsToShow != null)
@@ -238,14 +236,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             // SaveTimeline sets bound properties and may show an error dialog, so it is marshalled
             // to the UI dispatcher from the background task.
-            bool result = await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(() => SaveTimeline()));
-            return result;
+            return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(() => SaveTimeline()));
         }
 
         private async Task<bool> RequestCredentialsAsync(CancellationToken ct)
         {
-            Google.Apis.Auth.OAuth2.UserCredential userCredential = await googleCalendarService.GetCredentialsAsync(timelineKey, ct);
-            credential = userCredential;
+            credential = await googleCalendarService.GetCredentialsAsync(timelineKey, ct);
             return credential != null;
         }
 
@@ -273,17 +269,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             googleCalendarTimeline.DisplayName = (!string.IsNullOrEmpty(Title)) ? Title : Translation.Current["Plugin.Timeline_Google.name"];
             // Every save resets the refresh interval to 5 minutes, also for edited timelines.
             googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(5.0);
-            GoogleCalendarListItem[] 
-                source = (CalendarList ?? new GoogleCalendarListItem[0]).Where(item => item.IsChecked).ToArray();
+            GoogleCalendarListItem[] selectedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(item => item.IsChecked).ToArray();
             // At least one calendar must be checked, also when the list failed to load; the message
             // key is passed on as the error text.
-            if (!source.Any())
+            if (!selectedCalendars.Any())
             {
                 Error = new ArgumentException("GoogleCalendar_ConfigurationPage_AtLeastOneSelected");
                 ConnectionStatusVisible = true;
                 return false;
             }
-            googleCalendarTimeline.CalendarsToShow = source.Select(item => item.Id).ToArray();
+            googleCalendarTimeline.CalendarsToShow = selectedCalendars.Select(item => item.Id).ToArray();
             // The same object is added when new, or updated in place when edited.
             if (State.EditedTimeline == null)
                 State.AddTimeline(googleCalendarTimeline);
