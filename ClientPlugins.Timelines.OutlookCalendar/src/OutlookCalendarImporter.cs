@@ -87,7 +87,7 @@ public static class OutlookCalendarImporter
                     // throws ArgumentOutOfRangeException, which the COMException handler does not
                     // catch.
                     group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(outlookCategory, "Color", BindingFlags.GetProperty, Array.Empty<object>()));
-                    ((TimelineEntity)group).SourceId = group.DisplayName;
+                    group.SourceId = group.DisplayName;
                     groups.Add(group);
                 }
                 Marshal.ReleaseComObject(outlookCategories);
@@ -102,14 +102,14 @@ public static class OutlookCalendarImporter
 
             foreach (var olCal in outlookCalendars)
             {
-                object calendarItem;
+                object calendarFolder;
                 // A null calendar id means the user's default calendar; 9 is the folder constant
                 // passed to GetDefaultFolder for it. Other calendars are opened by their EntryID.
                 if (olCal.OutlookCalendarId == null)
-                    calendarItem = InvokeMember(outlookNameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
+                    calendarFolder = InvokeMember(outlookNameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
                 else
-                    calendarItem = InvokeMember(olkView, "GetFolderFromID", BindingFlags.InvokeMethod, olCal.OutlookCalendarId);
-                var outlookItems = InvokeMember(calendarItem, "Items", BindingFlags.InvokeMethod, null);
+                    calendarFolder = InvokeMember(olkView, "GetFolderFromID", BindingFlags.InvokeMethod, olCal.OutlookCalendarId);
+                var outlookItems = InvokeMember(calendarFolder, "Items", BindingFlags.InvokeMethod, null);
 
                 {
                     var group = getNewGroup();
@@ -119,7 +119,7 @@ public static class OutlookCalendarImporter
                     // unmatched items fall into the group of the calendar they came from.
                     groups.SetDefaultGroup(group);
                     group.Color = olCal.Color;
-                    ((TimelineEntity)group).SourceId = olCal.OutlookCalendarId;
+                    group.SourceId = olCal.OutlookCalendarId;
                 }
 
                 // Outlook expands recurring appointments only when Items is sorted by [Start]
@@ -153,7 +153,7 @@ public static class OutlookCalendarImporter
 
                         var activity = getNewActivity();
                         var itemId = outlookItem.GetType().InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, outlookItem, null).ToString();
-                        ((TimelineEntity)activity).SourceId = itemId;
+                        activity.SourceId = itemId;
                         // The location is appended in parentheses, for example "Review (Room 2)".
                         // An empty location leaves the subject unchanged.
                         activity.DisplayName = subject + (!string.IsNullOrEmpty(location) ? $" ({location})" : string.Empty);
@@ -166,18 +166,17 @@ public static class OutlookCalendarImporter
                         }
                         else
                         {
-                            var idKey = subject;
-                            if (!subjectGroups.TryGetValue(idKey.ToLower(), out var calendarGroup))
+                            if (!subjectGroups.TryGetValue(subject.ToLower(), out var calendarGroup))
                             {
                                 calendarGroup = getNewGroup();
-                                calendarGroup.DisplayName = idKey;
+                                calendarGroup.DisplayName = subject;
                                 calendarGroup.DisplayKey = calendarGroup.DisplayName;
-                                calendarGroup.Color = RandomColorGenerator.GetRandomColor(idKey);
-                                ((TimelineEntity)calendarGroup).SourceId = idKey;
-                                subjectGroups.Add(idKey.ToLower(), calendarGroup);
+                                calendarGroup.Color = RandomColorGenerator.GetRandomColor(subject);
+                                calendarGroup.SourceId = subject;
+                                subjectGroups.Add(subject.ToLower(), calendarGroup);
                             }
 
-                            activity.Group = subjectGroups[idKey.ToLower()];
+                            activity.Group = subjectGroups[subject.ToLower()];
                         }
 
                         // The tooltip lists the location line first, then the body; either part is
@@ -185,9 +184,8 @@ public static class OutlookCalendarImporter
                         var tooltip = !string.IsNullOrEmpty(location) && !string.IsNullOrEmpty(details) ? $"Location: {location}{Environment.NewLine}{details}" : !string.IsNullOrEmpty(location) ? $"Location: {location}" : !string.IsNullOrEmpty(details) ? details : string.Empty;
 
                         activity.TooltipDescription = tooltip;
-                        var detailsDescription = tooltip;
-                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(detailsDescription);
-                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(detailsDescription);
+                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltip);
+                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltip);
 
                         if (allDayEvent)
                         {
@@ -216,7 +214,7 @@ public static class OutlookCalendarImporter
 
                 Marshal.ReleaseComObject(outlookRestricted);
                 Marshal.ReleaseComObject(outlookItems);
-                Marshal.ReleaseComObject(calendarItem);
+                Marshal.ReleaseComObject(calendarFolder);
             }
 
             Marshal.ReleaseComObject(outlookNameSpace);

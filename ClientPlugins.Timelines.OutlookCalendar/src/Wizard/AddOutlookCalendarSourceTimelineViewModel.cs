@@ -21,9 +21,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 {
 	public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
 	{
-		readonly ITimelineFactory ITimelineFactory;
-		readonly ITimelineEntityFactory ITimelineEntityFactory;
-		readonly GlobalAppSettings GlobalAppSettings;
+		readonly ITimelineFactory timelineFactory;
+		readonly ITimelineEntityFactory timelineEntityFactory;
+		readonly GlobalAppSettings globalAppSettings;
 
 		public string UpdateInterval
 		{
@@ -113,9 +113,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 			ITimelineEntityFactory timelineEntityFactory,
 			GlobalAppSettings globalAppSettings)
 		{
-			this.ITimelineFactory = timelineFactory;
-			this.ITimelineEntityFactory = timelineEntityFactory;
-			this.GlobalAppSettings = globalAppSettings;
+			this.timelineFactory = timelineFactory;
+			this.timelineEntityFactory = timelineEntityFactory;
+			this.globalAppSettings = globalAppSettings;
 
 			Name = Translation.Current[nameof(Local.Timeline_Name_OutlookCalendar)];
 			Title = Translation.Current[nameof(Local.Timeline_Name_OutlookCalendar)];
@@ -169,7 +169,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 			{
 				// A blank or non-numeric interval is reset to the default string here, so the
 				// int.Parse in CreateCalendarTimeline does not throw on it.
-				if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var result))
+				if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
 				{
 					UpdateInterval = Local.Settings_DefaultUpdateInterval;
 				}
@@ -230,7 +230,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 				OutlookCalendarTimeline newCalendarTimeline;
 				if (State.EditedTimeline == null)
 				{
-					newCalendarTimeline = (OutlookCalendarTimeline)ITimelineFactory.Create(Local.SourceTypeNames_OutlookCalendar, Local.SourceTypeNames_OutlookCalendar);
+					newCalendarTimeline = (OutlookCalendarTimeline)timelineFactory.Create(Local.SourceTypeNames_OutlookCalendar, Local.SourceTypeNames_OutlookCalendar);
 					newCalendarTimeline.SourceTypeName = Local.SourceTypeNames_OutlookCalendar;
 				}
 				else
@@ -255,11 +255,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 				// set on an edited timeline.
 				OutlookCalendarImporter.GetEvents(outlookCalendarList, UseCategories, () =>
 				{
-					return ITimelineEntityFactory.Create<Group>(newCalendarTimeline);
+					return timelineEntityFactory.Create<Group>(newCalendarTimeline);
 				}, () =>
 				{
-					return ITimelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(newCalendarTimeline);
-				}, start, end, GlobalAppSettings.GetSnapshot().GetDayStartShift());
+					return timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(newCalendarTimeline);
+				}, start, end, globalAppSettings.GetSnapshot().GetDayStartShift());
 
 				if (State.EditedTimeline == null)
 				{
