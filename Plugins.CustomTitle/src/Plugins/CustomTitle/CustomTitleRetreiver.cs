@@ -174,7 +174,7 @@ namespace Plugins.CustomTitle
                         {
                             var (recentFilePath, isJumpListRetreived) = 
                                 jumpListRecentFileRetriever.GetRecentFilePathDocument(groupLabel, application.ProcessId.Value);
-                            DocumentInfo info1 = new DocumentInfo
+                            var documentInfo = new DocumentInfo
                             {
                                 DocumentGroupName = groupLabel,
                                 DocumentName = recentFilePath ?? mainLabel,
@@ -188,13 +188,13 @@ namespace Plugins.CustomTitle
                             {
                                 if (recentFilePath != null
                                     || recentFileCache.CheckJumpListFileRetryExceeded(true))
-                                    recentFileCache.Cache(application, info1);
+                                    recentFileCache.Cache(application, documentInfo);
                             }
-                            return info1;
+                            return documentInfo;
                         }
                         else
                         {
-                            var info2 = new DocumentInfo
+                            var documentInfo = new DocumentInfo
                             {
                                 DocumentGroupName = groupLabel,
                                 DocumentName = mainLabel,
@@ -203,9 +203,9 @@ namespace Plugins.CustomTitle
 
                             // Without jump lists the result depends only on the title, so it is
                             // always cached.
-                            recentFileCache.Cache(application, info2);
+                            recentFileCache.Cache(application, documentInfo);
 
-                            return info2;
+                            return documentInfo;
                         }
                     }
                 }
@@ -317,13 +317,13 @@ namespace Plugins.CustomTitle
                 // start with "#".
                 var result = content.Split(new[] {Environment.NewLine}, StringSplitOptions.RemoveEmptyEntries)
                     .Where(r => !r.StartsWith("#") 
-                                && r.IndexOfAny(new[] {'\x0009'}) > 0)
+                                && r.IndexOfAny(new[] {'\t'}) > 0)
                     .Select(row =>
                     {
                         // Columns: 0 is the process, 1 the group pattern, 4 the name pattern, 6
                         // the name replacement, 7 the group replacement. Columns 2, 3 and 5 are
                         // not read.
-                        var parts = row.Split(new[] {'\x0009'}, StringSplitOptions.None);
+                        var parts = row.Split(new[] {'\t'}, StringSplitOptions.None);
 
                         return new TitleRule
                         {

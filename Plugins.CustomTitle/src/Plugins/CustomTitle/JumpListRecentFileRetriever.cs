@@ -67,14 +67,14 @@ public class JumpListRecentFileRetriever
         catch (Exception ex)
         {
             ApplicationLog.WriteError(ex);
-            return ((string) null, false);
+            return (null, false);
         }
     }
 
     private (string, string, DateTimeOffset?) FindRecentFile(string searchText)
     {
         RefreshDestinations();
-        return FindInDestinations(searchText, ((IEnumerable<AutomaticDestinationWithTimestamp>) destinationsByAppId.Values).ToArray());
+        return FindInDestinations(searchText, destinationsByAppId.Values.ToArray());
     }
 
     private (string, string, DateTimeOffset?) FindRecentFile(
@@ -88,10 +88,10 @@ public class JumpListRecentFileRetriever
         return result.Item2 != null ? result : FindRecentFile(searchText);
     }
 
-    private AutomaticDestinationWithTimestamp GetCachedDestination(int key)
+    private AutomaticDestinationWithTimestamp GetCachedDestination(int processId)
     {
-        string appId = appIdCache.GetValueOrDefault(key);
-        return appId == null ? (AutomaticDestinationWithTimestamp) null : destinationsByAppId.GetValueOrDefault<string, AutomaticDestinationWithTimestamp>(appId);
+        string appId = appIdCache.GetValueOrDefault(processId);
+        return appId == null ? null : destinationsByAppId.GetValueOrDefault(appId);
     }
 
     private (string, string, DateTimeOffset?) FindInDestinations(
@@ -101,7 +101,7 @@ public class JumpListRecentFileRetriever
         // Matches on the full path, sorts newest first, then keeps the first entry whose file name
         // passes IsPathUnder; returns the app id, path and timestamp, or three nulls when nothing
         // matches.
-        return ((IEnumerable<Quadruple<string, string, DateTimeOffset, string>>) destinations.SelectMany<AutomaticDestinationWithTimestamp, Pair<AutoDestList, string>>((Func<AutomaticDestinationWithTimestamp, IEnumerable<Pair<AutoDestList, string>>>) (destination => destination.AutomaticDestination.DestListEntries.Select<AutoDestList, Pair<AutoDestList, string>>((Func<AutoDestList, Pair<AutoDestList, string>>) (x => new Pair<AutoDestList, string>(x, destination.AutomaticDestination.AppId.AppId))))).Where<Pair<AutoDestList, string>>((Func<Pair<AutoDestList, string>, bool>) (x => x.First.Path.Contains(searchText, StringComparison.OrdinalIgnoreCase))).Select<Pair<AutoDestList, string>, Quadruple<string, string, DateTimeOffset, string>>((Func<Pair<AutoDestList, string>, Quadruple<string, string, DateTimeOffset, string>>) (entry =>
+        return destinations.SelectMany(destination => destination.AutomaticDestination.DestListEntries.Select(x => new Pair<AutoDestList, string>(x, destination.AutomaticDestination.AppId.AppId))).Where(x => x.First.Path.Contains(searchText, StringComparison.OrdinalIgnoreCase)).Select(entry =>
         {
             // A path that Path.GetFileName rejects drops only that entry instead of failing the
             // whole search.
@@ -111,9 +111,9 @@ public class JumpListRecentFileRetriever
             }
             catch (Exception)
             {
-                return (Quadruple<string, string, DateTimeOffset, string>) null;
+                return null;
             }
-        })).Where<Quadruple<string, string, DateTimeOffset, string>>((Func<Quadruple<string, string, DateTimeOffset, string>, bool>) (entry => entry != null)).OrderByDescending<Quadruple<string, string, DateTimeOffset, string>, DateTimeOffset>((Func<Quadruple<string, string, DateTimeOffset, string>, DateTimeOffset>) (entry => entry.Third)).ToArray<Quadruple<string, string, DateTimeOffset, string>>()).FirstOrDefault<Quadruple<string, string, DateTimeOffset, string>>((Func<Quadruple<string, string, DateTimeOffset, string>, bool>) (entry => JumpListRecentFileRetriever.IsPathUnder(entry.Second, searchText))) is Quadruple<string, string, DateTimeOffset, string> match ? (match.Fourth, match.First, new DateTimeOffset?(match.Third)) : ((string) null, (string) null, (DateTimeOffset?) null);
+        }).Where(entry => entry != null).OrderByDescending(entry => entry.Third).ToArray().FirstOrDefault(entry => IsPathUnder(entry.Second, searchText)) is Quadruple<string, string, DateTimeOffset, string> match ? (match.Fourth, match.First, new DateTimeOffset?(match.Third)) : (null, null, null);
     }
 
     /// <summary>
@@ -122,17 +122,16 @@ public class JumpListRecentFileRetriever
     /// </summary>
     private void RefreshDestinations(AutomaticDestinationWithTimestamp destination = null)
     {
-        JumpListRecentFileRetriever.JumpListEntry[] entries = GetJumpListEntries(destination?.AutomaticDestination.SourceFile);
-        for (int index1 = 0; index1 < entries.Length; ++index1)
+        JumpListEntry[] entries = GetJumpListEntries(destination?.AutomaticDestination.SourceFile);
+        for (int index = 0; index < entries.Length; ++index)
         {
-            JumpListRecentFileRetriever.JumpListEntry entry = entries[index1];
-            AutomaticDestinationWithTimestamp destinationWithTimestamp = destinationsByAppId.GetValueOrDefault<string, AutomaticDestinationWithTimestamp>(entry.AppId);
+            JumpListEntry entry = entries[index];
+            AutomaticDestinationWithTimestamp destinationWithTimestamp = destinationsByAppId.GetValueOrDefault(entry.AppId);
             if (destinationWithTimestamp != null)
             {
-                DateTime lastWriteTime = entry.LastWriteTime;
                 // A jump list is reparsed only when its file is newer than the loaded copy, so
                 // unchanged files cost no parsing.
-                if (lastWriteTime <= destinationWithTimestamp.Timestamp)
+                if (entry.LastWriteTime <= destinationWithTimestamp.Timestamp)
                     continue;
             }
             AutomaticDestination automaticDestination;
@@ -151,52 +150,38 @@ public class JumpListRecentFileRetriever
         }
         // Keys are copied into an array first because removing from the dictionary while
         // enumerating its values would throw.
-        foreach (string key in ((IEnumerable<AutomaticDestinationWithTimestamp>) destinationsByAppId.Values).Where<AutomaticDestinationWithTimestamp>(new Func<AutomaticDestinationWithTimestamp, bool>(IsExpired)).Select<AutomaticDestinationWithTimestamp, string>((Func<AutomaticDestinationWithTimestamp, string>) (x => x.AutomaticDestination.AppId.AppId)).ToArray<string>())
+        foreach (string key in destinationsByAppId.Values.Where(IsExpired).Select(x => x.AutomaticDestination.AppId.AppId).ToArray())
             destinationsByAppId.Remove(key);
     }
 
-    private JumpListRecentFileRetriever.JumpListEntry[] GetJumpListEntries(string sourceFile)
+    private JumpListEntry[] GetJumpListEntries(string sourceFile)
     {
         if (sourceFile == null)
         {
-            string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string path1 = "Microsoft";
-            string path2 = Path.Combine(folderPath, path1);
-            string path2_1 = Path.Combine("Windows", "Recent", "AutomaticDestinations");
-            string path = Path.Combine(path2, path2_1);
-            string searchPattern = "*.automaticDestinations-ms";
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Recent", "AutomaticDestinations");
             // Throws if the folder does not exist; the file's base name becomes the application
             // id.
-            FileInfo[] files = new DirectoryInfo(path).GetFiles(searchPattern);
-            return files.Select<FileInfo, JumpListRecentFileRetriever.JumpListEntry>((Func<FileInfo, JumpListRecentFileRetriever.JumpListEntry>) (file => JumpListRecentFileRetriever.JumpListEntry.FromPath(file.FullName, file.LastWriteTime))).Where<JumpListRecentFileRetriever.JumpListEntry>(new Func<JumpListRecentFileRetriever.JumpListEntry, bool>(ShouldLoad)).ToArray<JumpListRecentFileRetriever.JumpListEntry>();
+            FileInfo[] files = new DirectoryInfo(path).GetFiles("*.automaticDestinations-ms");
+            return files.Select(file => JumpListEntry.FromPath(file.FullName, file.LastWriteTime)).Where(ShouldLoad).ToArray();
         }
-        FileInfo fileInfo = new FileInfo(sourceFile);
-        return new JumpListRecentFileRetriever.JumpListEntry[1]
+        return new[]
         {
-            JumpListRecentFileRetriever.JumpListEntry.FromPath(sourceFile, fileInfo.LastWriteTime)
+            JumpListEntry.FromPath(sourceFile, new FileInfo(sourceFile).LastWriteTime)
         };
     }
 
     private void RegisterEncodings()
     {
-        object syncRoot = this.syncRoot;
-        bool lockTaken = false;
-        try
+        // The flag is checked under the lock so two enables at once register the provider only
+        // once.
+        lock (syncRoot)
         {
-            // The flag is checked under the lock so two enables at once register the provider only
-            // once.
-            Monitor.Enter(syncRoot, ref lockTaken);
             if (this.encodingsRegistered)
                 return;
             // Code page encodings are not available in .NET by default and some jump list data may
             // need them.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             this.encodingsRegistered = true;
-        }
-        finally
-        {
-            if (lockTaken)
-                Monitor.Exit(syncRoot);
         }
     }
 
@@ -210,8 +195,8 @@ public class JumpListRecentFileRetriever
             return false;
         if (fileName.StartsWith(searchText, StringComparison.OrdinalIgnoreCase))
         {
-            string s = fileName.Substring(searchText.Length);
-            if ((s.StartsWith(StringTable.GetString(13402)) && s.LastIndexOf(':') == s.IndexOf(':')) || s == string.Empty)
+            string suffix = fileName.Substring(searchText.Length);
+            if ((suffix.StartsWith(StringTable.GetString(13402)) && suffix.LastIndexOf(':') == suffix.IndexOf(':')) || suffix == string.Empty)
                 return true;
         }
         return false;
@@ -222,10 +207,10 @@ public class JumpListRecentFileRetriever
     /// </summary>
     private bool IsExpired(AutomaticDestinationWithTimestamp destination) => destination.Timestamp < DateTime.Today.Subtract(maxAge);
 
-    private bool ShouldLoad(JumpListRecentFileRetriever.JumpListEntry entry)
+    private bool ShouldLoad(JumpListEntry entry)
     {
         // Entries are loaded only when recent enough and not from an excluded application id.
-        return entry.LastWriteTime > DateTime.Today.Subtract(maxAge) && !((IEnumerable<string>) excludedAppIds).Contains<string>(entry.AppId);
+        return entry.LastWriteTime > DateTime.Today.Subtract(maxAge) && !excludedAppIds.Contains(entry.AppId);
     }
 
     internal class JumpListEntry
@@ -247,10 +232,9 @@ public class JumpListRecentFileRetriever
             lastWriteTime = writeTime;
         }
 
-        public static JumpListRecentFileRetriever.JumpListEntry FromPath(string name, DateTime lastWriteTime)
+        public static JumpListEntry FromPath(string name, DateTime lastWriteTime)
         {
-            string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(name);
-            return new JumpListRecentFileRetriever.JumpListEntry(name, fileNameWithoutExtension, lastWriteTime);
+            return new JumpListEntry(name, Path.GetFileNameWithoutExtension(name), lastWriteTime);
         }
     }
 }

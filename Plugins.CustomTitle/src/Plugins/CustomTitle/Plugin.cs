@@ -24,7 +24,7 @@ public class CustomTitlePlugin : IDisposable
         _customTitleRetriever = customTitleRetreiver;
         var snapshot = appSettings.GetSnapshot();
 
-        // Migration runs before the default-file step on line 36; reversed, the default file would
+        // Migration runs before the default-file step below; reversed, the default file would
         // already exist and an old rules file would never replace it.
         MigrateCustomTitleRules(Path.Combine(snapshot.DataDir(), "CustomTitle.cfg"), _customTitleRetriever.GetLocalRulesFilePath());
 

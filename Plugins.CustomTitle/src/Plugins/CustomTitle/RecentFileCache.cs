@@ -7,31 +7,31 @@ namespace Plugins.CustomTitle;
 /// </summary>
 public class RecentFileCache
 {
-    private RecentFileCache.CachedDocument cachedDocument;
+    private CachedDocument cachedDocument;
     public int _retryCount;
 
     public void Cache(
       ApplicationInfo applicationInfo,
-      ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo documentInfo)
+      DocumentInfo documentInfo)
     {
         // The option value is passed through unchanged to the base cache.
-        cachedDocument = new RecentFileCache.CachedDocument(applicationInfo, documentInfo, (DocumentCacheOption) 4);
+        cachedDocument = new CachedDocument(applicationInfo, documentInfo, (DocumentCacheOption) 4);
     }
 
     /// <summary>
     /// Returns the cached document while it still matches the same window and application;
     /// otherwise drops it and resets the retry counter, so each new window gets a fresh budget.
     /// </summary>
-    public ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo GetOrClearFromCache(
+    public DocumentInfo GetOrClearFromCache(
       ApplicationInfo applicationInfo)
     {
         if (cachedDocument == null)
-            return (ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo) null;
+            return null;
         if (cachedDocument.IsValidFor(applicationInfo))
             return cachedDocument.Document;
-        cachedDocument = (RecentFileCache.CachedDocument) null;
+        cachedDocument = null;
         _retryCount = 0;
-        return (ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo) null;
+        return null;
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ public class RecentFileCache
     {
         if (incrementCounter)
         {
-            cachedDocument = (RecentFileCache.CachedDocument) null;
+            cachedDocument = null;
             this._retryCount += 1;
         }
         return this._retryCount > 3;
@@ -58,7 +58,7 @@ public class RecentFileCache
             set => windowHandle = value;
         }
 
-        public CachedDocument(ApplicationInfo applicationInfo, ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo documentInfo, DocumentCacheOption option)
+        public CachedDocument(ApplicationInfo applicationInfo, DocumentInfo documentInfo, DocumentCacheOption option)
           : base(applicationInfo, documentInfo, option)
         {
             WindowHandle = applicationInfo.WindowHandle;
