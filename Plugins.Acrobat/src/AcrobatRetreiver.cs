@@ -36,7 +36,6 @@ namespace Plugins.Acrobat
 
         DocumentInfo GetTitle()
         {
-            DocumentInfo docInfo = null;
             object acroApp = null;
             object acroAVDoc = null;
             object pdDoc = null;
@@ -74,13 +73,12 @@ namespace Plugins.Acrobat
                         {
                             sInfo = sInfo.Replace('/', '\\');
                         }
-                        docInfo = new DocumentInfo()
+                        return new DocumentInfo()
                         {
                             DocumentGroupName = Path.GetFileName(sInfo),
                             DocumentName = sInfo,
                             DocumentType = "Acrobat"
                         };
-                        return docInfo;
                     }
                 }
             }
