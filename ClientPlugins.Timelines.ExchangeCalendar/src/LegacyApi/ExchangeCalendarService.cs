@@ -49,11 +49,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 			// Shallow reads only items directly in the calendar folder; a CalendarView expands
 			// recurring series into single occurrences.
 			findItem.Traversal = ItemQueryTraversalType.Shallow;
-			var itemResponseShape = new ItemResponseShapeType
+			findItem.ItemShape = new ItemResponseShapeType
 			{
 				BaseShape = DefaultShapeNamesType.Default
 			};
-			findItem.ItemShape = itemResponseShape;
 			
 			var response = exchangeService.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, findItem));
 
@@ -68,9 +67,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 			if (items.Items == null)
 				return new CalendarItemType[0];
 
-			var calendarItems = items.Items.Cast<CalendarItemType>();
-
-			return calendarItems;
+			return items.Items.Cast<CalendarItemType>();
 		}
 	}
 }
